@@ -1,0 +1,420 @@
+using System;
+using Orbiter_Navigator.Model;
+using Orbiter_Navigator.VectorMath;
+
+namespace Orbiter_Navigator.Model
+{
+    /// <summary>
+    /// Describes the geometry of a spacecraft trajectory, which have a conic section shape.
+    /// </summary>
+    public class KeplerOrbit
+    {
+        /// <summary>
+        /// Specify a custom delegate to receive notification of a change to the orbit.
+        /// </summary>
+        public delegate void changedHandler();
+
+        /// <summary>
+        /// `a` is the semi-major axis; for parabolas,
+        ///  <code>a = INFINITY</code>, and also, for almost parabolas,
+        ///  `a` is extremely large and unuseful. The semi-major axis defines the size of the conic.
+        /// `a` is in meters. This is a "width" parameter of the trajectory.
+        /// </summary>
+        public double a;
+
+        /// <summary>
+        ///  `e` is the eccentricity, which can vary between 0 (for circular
+        ///  orbits), through 0<`e`<1 (more generically, when the trajectory is an ellipse),
+        ///  `e`=1 (when the trajectory is a parabola), 1<`e`<INFINITY (when the
+        ///  trajectory is a hyperbola), and
+        ///  <code>`e` = INFINITY</code> when (for a radial trajectory ). `e` is a ratio.
+        /// </summary>
+        public double e;
+
+        /// <summary>
+        /// `i` is the inclination relative to the global XY plane, from 0 to PI radians.
+        /// </summary>
+        public double i;
+
+        /// <summary>
+        /// `theta' is the rotation about the global Z axis to the ascending node.
+        /// </summary>
+        public double theta;
+
+        /// <summary>
+        /// <para><code>omegab</code> is the longitude of periapsis: the sum of `theta` and the
+        /// angle between the ascending node and the periapsis, measured in the orbital plane.</para>
+        /// </summary>
+        public double omegab;
+
+        /// <summary>
+        /// `L` <b>defines the position of the orbiting object on its orbit at the epoch
+        /// of the osculating elements</b>.<br/>
+        /// `L` is the <i>mean longitude:</i> sum of the mean anomaly and the longitude of periapsis.
+        /// </summary>
+        public double L;
+
+        /// <summary>
+        /// Backing delegate for the changed event; it stays null until a handler is added.
+        /// </summary>
+        private changedHandler ah;
+
+        public KeplerOrbit()
+        {
+            a = 1.0;
+            e = 0.0;
+            i = 0.0;
+            theta = 0.0;
+            omegab = 0.0;
+            L = 0.0;
+        }
+
+        /// <summary>
+        /// Constructs a KeplerOrbit from the Keplerian orbital elements. 
+        /// </summary>
+        /// <param name="a">Semi-major axis.</param>
+        /// <param name="e">Eccentricity.</param>
+        /// <param name="i">Inclination.</param>
+        /// <param name="theta">Angle to ascending node.</param>
+        /// <param name="omegab">Longitude of periapsis.</param>
+        /// <param name="L">Mean longitude (sum of mean anomaly and longitude of periapsis).</param>
+        public KeplerOrbit(double a, double e, double i, double theta, double omegab, double L)
+        {
+            this.a = a;
+            this.e = e;
+            this.i = i;
+            this.theta = theta;
+            this.omegab = omegab;
+            this.L = L;
+        }
+
+        /// <summary>
+        /// Computes an array of approximately evenly distributed points that gives an
+        /// outline of the conic section represented by the orbit.
+        /// </summary>
+        /// <param name="numPoints">The number of points to compute.</param>
+        /// <param name="pe">The point of periapsis.</param>
+        /// <param name="ap">The point of apoapsis.</param>
+        /// <param name="an">The ascending node.</param>
+        /// <param name="dn">The descending node.</param>
+        /// <returns>An array of Vector3d.</returns>
+        public Vector3d[] GetShape(int numPoints, out Vector3d pe, out Vector3d ap, out Vector3d an, out Vector3d dn)
+        {
+            Vector3d[] points = new Vector3d[numPoints];
+            double truelong, r;
+            Vector3d r_vec;
+            // Semi-latus rectum p = a(1 - e²). For a = 7e6 and e = 0.1, p = 6.93e6. For e = 1 with
+            // a finite, p is 0 and every outline point falls on the focus.
+            double p = a * (1 - e * e);
+            // Argument of periapsis: longitude of periapsis minus the node longitude.
+            double oturad = omegab - theta;
+            // Before rotation, periapsis lies on +X of the orbital plane and apoapsis on -X.
+            pe = new Vector3d(a * (1 - e), 0, 0);
+            ap = new Vector3d(-a * (1 + e), 0, 0);
+
+            // With numPoints 0 the array is empty and only the four out points are computed. A
+            // negative count throws when the array is allocated.
+            if (numPoints == 1)
+            {
+                points[0] = pe;
+            }
+            else if (numPoints > 1) // draw the entire shape
+            {
+                double max_angle = Math.PI;
+                // An open conic only reaches the angles where 1 + e·cos(ν) > 0, so the sweep stops
+                // short of the asymptotes.
+                if (e >= 1.0) // open and hyperbolic trajectories
+                {
+                    max_angle = Math.Acos(-1.0 / e); // angle at infinity
+                    // Scaling by n/(n+1) keeps the end points off the asymptote, where r would be
+                    // infinite. For e = 2 and 9 points, 2.094 rad becomes 1.885 rad.
+                    max_angle *= (double)numPoints / (double)(numPoints + 1);
+                }
+
+                // The sweep runs from -max_angle to +max_angle inclusive. For an ellipse with 33
+                // points the step is π/16, and the first and last points coincide, closing the
+                // loop.
+                double increment = 2.0 * max_angle / (double)(numPoints - 1);
+
+                // in the orbital plane
+                truelong = -max_angle;
+                for (int i = 0; i < numPoints; i++)
+                {
+                    // Abs keeps r positive whatever sign p has for a hyperbola.
+                    r = Math.Abs(p / (1.0 + e * Math.Cos(truelong)));
+                    r_vec = new Vector3d(Math.Cos(truelong), Math.Sin(truelong), 0.0);
+
+                    points[i] = r_vec * r;
+                    truelong += increment;
+                }
+            }
+
+            // The ascending node lies at true anomaly -ω in the orbital plane, and the descending
+            // node at π - ω.
+            truelong = -oturad;
+            r = p / (1.0 + e * Math.Cos(truelong));
+            // With p > 0, a non-positive radius means the conic never reaches that direction (the
+            // far side of a hyperbola). The node is then reported as the origin.
+            if (r <= 0.0)
+                an = new Vector3d(0.0, 0.0, 0.0);
+            else
+            {
+                r_vec = new Vector3d(Math.Cos(truelong), Math.Sin(truelong), 0.0);
+                an = r_vec * r;
+            }
+
+            truelong = Math.PI - oturad;
+            r = p / (1.0 + e * Math.Cos(truelong));
+            if (r <= 0.0)
+                dn = new Vector3d(0.0, 0.0, 0.0);
+            else
+            {
+                r_vec = new Vector3d(Math.Cos(truelong), Math.Sin(truelong), 0.0);
+                dn = r_vec * r;
+            }
+
+            Matrixd rotz = Matrixd.CreateRotationZ(oturad);
+            Matrixd rotx = Matrixd.CreateRotationX(i);
+            Matrixd rotz2 = Matrixd.CreateRotationZ(theta);
+
+            // One matrix carries outline, apsides and nodes into the global frame, so they stay
+            // consistent with each other.
+            Matrixd rot_matrix = rotz2 * rotx * rotz;
+            pe = Vector3d.Transform(pe, rot_matrix);
+            ap = Vector3d.Transform(ap, rot_matrix);
+            an = Vector3d.Transform(an, rot_matrix);
+            dn = Vector3d.Transform(dn, rot_matrix);
+
+            if (numPoints != 0)
+            {
+                for (int i = 0; i < numPoints; i++)
+                {
+                    points[i] = Vector3d.Transform(points[i], rot_matrix);
+                }
+            }
+            return points;
+        }
+
+        /// <summary>
+        /// Mean motion n = sqrt(mu/|a|³); the Abs admits a negative a. For mu = 3.986e14 and a =
+        /// 7e6, n ≈ 1.078e-3 rad/s, a period of about 5829 s.
+        /// </summary>
+        public double getMeanAnomalyAtTime(double mu, double timeSinceEpoch)
+        {
+            double n = Math.Sqrt(mu / Math.Pow(Math.Abs(a), 3.0));
+            double meanAnomaly = timeSinceEpoch * n;
+
+            // L - omegab is the mean anomaly at epoch. C# % keeps the sign of the dividend, so
+            // negatives are lifted into [0, 2π): -1 becomes 5.283.
+            double value = (L - omegab + meanAnomaly) % (2.0 * Math.PI);
+            while (value < 0)
+                value += Math.PI * 2.0;
+            return value;
+        }
+
+        /// <summary>
+        /// Computes the <i>Eccentric Anomaly</i> `E`, the angular parameter that defines the
+        /// position of a body that moves along an elliptic orbit.
+        /// </summary>
+        /// <param name="meanAnomaly">The mean anomaly.</param>
+        /// <param name="eccentricAnomalyEstimate">The starting estimate of the eccentric anomaly.</param>
+        /// <param name="maxRelativeError">The relative error at which the iteration stops.</param>
+        /// <param name="maxIterations">The maximum number of iterations.</param>
+        /// <returns>The Eccentric Anomaly as a double.</returns>
+        public double getEccentricAnomaly(double meanAnomaly, double eccentricAnomalyEstimate, double maxRelativeError, int maxIterations)
+        {
+            // Exact comparison; only e of exactly 0 takes this shortcut.
+            if (e == 0) // zero eccentricity - for a circle orbit, the true, mean, and eccentric anomalies are all the same.
+            {
+                return meanAnomaly;
+            }
+
+            double eccentricity;
+            // With e exactly 1, the hyperbolic derivative e·cosh(E) - 1 is zero at E = 0. The
+            // nudge keeps that Newton step finite.
+            if (e == 1) // fudge for parabolas
+                eccentricity = (e + 0.000001);
+            else
+                eccentricity = (e);
+
+            double f;
+            double relativeError;
+            int numIterations = 0;
+            do
+            {
+                // The branch tests e, not the nudged value, so e = 1 takes the hyperbolic branch.
+                if (e < 1.0) // ellipse - Newton's iteration
+                {
+                    // Newton step on M = E - e·sin(E). For e < 1 the derivative 1 - e·cos(E) is
+                    // always positive.
+                    eccentricAnomalyEstimate -= (eccentricAnomalyEstimate - eccentricity * Math.Sin(eccentricAnomalyEstimate) - meanAnomaly) / (1.0 - eccentricity * Math.Cos(eccentricAnomalyEstimate));
+                    f = eccentricAnomalyEstimate - eccentricity * Math.Sin(eccentricAnomalyEstimate);
+                }
+                else // hyperbola
+                {
+                    // The starting estimate is a mean anomaly wrapped into [0, 2π). An estimate
+                    // above π is shifted down one turn before the step.
+                    if (eccentricAnomalyEstimate > Math.PI) // trim overflow
+                        eccentricAnomalyEstimate -= Math.PI * 2.0;
+                    // Newton step on the hyperbolic Kepler equation M = e·sinh(H) - H.
+                    eccentricAnomalyEstimate -= (eccentricity * Math.Sinh(eccentricAnomalyEstimate) - eccentricAnomalyEstimate - meanAnomaly) / (eccentricity * Math.Cosh(eccentricAnomalyEstimate) - 1.0);
+                    f = eccentricity * Math.Sinh(eccentricAnomalyEstimate) - eccentricAnomalyEstimate;
+                }
+
+                // The error is measured on the mean anomaly. With meanAnomaly 0 this is NaN
+                // (ending the loop) or infinite (running to maxIterations).
+                relativeError = 1.0 - f / meanAnomaly;
+                numIterations++;
+            } while ((numIterations < maxIterations) && (Math.Abs(relativeError) > Math.Abs(maxRelativeError)));
+
+            // The result is wrapped into [0, 2π), the hyperbolic anomaly included.
+            eccentricAnomalyEstimate %= (Math.PI * 2);
+            if (eccentricAnomalyEstimate < 0)
+                eccentricAnomalyEstimate += 2 * Math.PI;
+            return eccentricAnomalyEstimate;
+        }
+
+        /// <summary>
+        /// Calculates the physical angle in the orbital plane from the periapsis
+        /// to the position of the body.
+        /// </summary>
+        /// <param name="mu">Gravitational constant mu -- the standard gravitational
+        ///  parameter in N Kg-2 -- which is is the product of G and the mass M of the
+        ///  celestial body that the orbiting body is a satellite of. </param>
+        /// <param name="eccentricAnomaly">The eccentric anomaly.</param>
+        /// <returns>The <i>True Anomaly.</i></returns>
+        public double getTrueAnomaly(double mu, double eccentricAnomaly)
+        {
+            if (e < 1.0)
+            {
+                // Half-angle relation tan(ν/2) = sqrt((1+e)/(1-e))·tan(E/2); the result lies in
+                // (-π, π). For e = 0.5 and E = π/2, ν = 2π/3.
+                return 2.0 * Math.Atan(Math.Sqrt((1.0 + e) / (1.0 - e)) * Math.Tan(eccentricAnomaly / 2.0));
+            }
+            else // Hyperbola
+            {
+                // Acos yields a value in [0, π] only.
+                return Math.Acos((Math.Cosh(eccentricAnomaly) - e) / (1.0 - e * Math.Cosh(eccentricAnomaly)));
+            }
+        }
+
+        /// <summary>
+        /// Calculates the state vector information (absolute position and velocity)
+        /// for the given true anomaly.
+        /// </summary>
+        /// <param name="mu">Gravitational constant mu -- the standard gravitational
+        /// parameter in N Kg-2 -- which is is the product of G and the mass M of the
+        /// celestial body that the orbiting body is a satellite of. </param>
+        /// <param name="trueAnomaly">The trueAnomaly.</param>
+        public void getStateVector(double mu, double trueAnomaly, out Vector3d position, out Vector3d velocity)
+        {
+            // Eliminate the possiblility of a rare condition that can
+            // happen if a trajectory with an eccentricity of 1.0 is loaded from a file
+            double tmp_e = e;
+            if (tmp_e == 1.0)
+            {
+                // The nudge keeps the periapsis distance vscale nonzero in the hyperbolic branch.
+                tmp_e += 0.000001;
+            }
+
+            Vector3d x, v, v1, vs, val1, val2;
+            double vscale, rscale, vv;
+            // Unit vector toward the ascending node in the global XY plane.
+            v = new Vector3d(Math.Cos(theta), Math.Sin(theta), 0.0);
+            v1 = new Vector3d(0.0, 0.0, 1.0);
+            // Node × Z, scaled by sin(i), with z = cos(i), gives the unit orbit normal (sin i·sin
+            // θ, -sin i·cos θ, cos i).
+            val1 = Vector3d.Cross(v, v1);
+
+            val1 *= Math.Sin(i);
+            val1.z = Math.Cos(i);
+            val1 = Vector3d.Normalize(val1);
+
+            if (tmp_e < 1.0)
+            {
+                // vscale is the periapsis distance a(1 - e), and vv is the vis-viva speed there.
+                vscale = this.a * (1.0 - tmp_e * tmp_e) / (1.0 + tmp_e);
+                vv = Math.Sqrt(mu * (2.0 / vscale - 1.0 / a));
+            }
+            else
+            {
+                vscale = Math.Abs(this.a) * (tmp_e * tmp_e - 1.0) / (1.0 + tmp_e);
+                vv = Math.Sqrt(mu * (2.0 / vscale + 1.0 / Math.Abs(this.a)));
+            }
+
+            // val1 becomes the angular momentum vector h = r_p·v_p.
+            val1 *= (vscale * vv);
+            // Argument of latitude u = ω + ν, measured from the ascending node.
+            double v2 = this.omegab - this.theta + trueAnomaly;
+            val2 = v * Math.Cos(v2);
+
+            // Direction = cos(u)·node + sin(u)·(normal × node), a unit vector in the orbital
+            // plane.
+            position = Vector3d.Normalize(val1);
+            position = Vector3d.Cross(position, v);
+            position = position * Math.Sin(v2);
+            position = position + val2;
+            // Scaled to the conic radius p/(1 + e·cos ν).
+            if (tmp_e < 1.0)
+                position = position * (this.a * (1.0 - tmp_e * tmp_e) / (1.0 + tmp_e * Math.Cos(trueAnomaly)));
+            else
+                position = position * (Math.Abs(this.a) * (tmp_e * tmp_e - 1.0) / (1.0 + tmp_e * Math.Cos(trueAnomaly)));
+
+            // rscale is the squared speed v² from vis-viva at the current radius.
+            if (tmp_e < 1.0)
+                rscale = mu * (2.0 / position.Length() - 1.0 / a);
+            else
+                rscale = mu * (2.0 / position.Length() + 1.0 / Math.Abs(a));
+
+            // Transverse velocity: direction h × r, magnitude |h|/r.
+            vs = Vector3d.Cross(val1, position);
+            vs = Vector3d.Normalize(vs);
+            vs *= (val1.Length() / position.Length());
+
+            x = Vector3d.Normalize(position);
+
+            // Radial speed sqrt(v² - vt²), with its sign taken from sin ν: outward after
+            // periapsis, inward before.
+            x *= (Math.Sqrt(rscale - vs.LengthSquared()) * Math.Sin(trueAnomaly) / Math.Abs(Math.Sin(trueAnomaly)));
+            velocity = vs + x;
+        }
+
+        /// <summary>
+        /// Calculates the state vector for the given time relative to the epoch.
+        /// </summary>
+        /// <param name="timeSinceEpoch">Time since epoch.</param>
+        public void getStateVectorAtTime(double mu, double timeSinceEpoch, out Vector3d position, out Vector3d velocity)
+        {
+            double meanAnomaly = getMeanAnomalyAtTime(mu, timeSinceEpoch);
+            // The mean anomaly serves as the starting estimate, with tolerance 1e-7 and at most 10
+            // Newton steps.
+            double eccAnomaly = getEccentricAnomaly(meanAnomaly, meanAnomaly, 0.0000001, 10);
+            double tAnomaly = getTrueAnomaly(mu, eccAnomaly);
+            getStateVector(mu, tAnomaly, out position, out velocity);
+        }
+
+        /// <summary>
+        /// This event is triggered whenever this orbit is changed.
+        /// </summary>
+        public event changedHandler changed
+        {
+            add { ah += value; }
+            remove { ah -= value; }
+        }
+
+        internal void updateFromOrbit(KeplerOrbit keplerOrbit)
+        {
+            this.a = keplerOrbit.a;
+            this.e = keplerOrbit.e;
+            this.i = keplerOrbit.i;
+            this.L = keplerOrbit.L;
+            this.omegab = keplerOrbit.omegab;
+            this.theta = keplerOrbit.theta;
+
+            // All six elements are copied before handlers run, so they see the complete new orbit.
+            // The event fires even if nothing differs.
+            if (ah != null)
+                ah();
+        }
+    }
+}
