@@ -7,7 +7,6 @@ using System.Globalization;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.Input;
 using WinFormsGraphicsDevice;
 using Orbiter_Navigator.Model;
 using Orbiter_Navigator.ViewForms;

@@ -2,7 +2,6 @@ using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
-using Microsoft.Xna.Framework.Input;
 using Orbiter_Navigator.Model;
 using Orbiter_Navigator.Properties;
 using Orbiter_Navigator.VectorMath;
