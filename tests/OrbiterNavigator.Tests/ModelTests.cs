@@ -1,0 +1,196 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Xml.Serialization;
+using Orbiter_Navigator;
+using Orbiter_Navigator.Communication;
+using Orbiter_Navigator.Model;
+using Orbiter_Navigator.VectorMath;
+using Xunit;
+
+namespace OrbiterNavigator.Tests
+{
+    public class OrbitTests
+    {
+        [Fact]
+        public void orbitShapePutsPeriapsisWhereTheStateVectorPutsTrueAnomalyZero()
+        {
+            KeplerOrbit orbit = new KeplerOrbit(7e6, 0.1, 0.5, 1.0, 2.5, 0);
+            Vector3d pe, ap, an, dn, position, velocity;
+            orbit.GetShape(0, out pe, out ap, out an, out dn);
+            orbit.getStateVector(3.986e14, 0, out position, out velocity);
+            Assert.True((pe - position).Length() < 1e-3);
+        }
+
+        [Fact]
+        public void bodyTreePutsMoonAtItsPlanetPlusItsOwnOrbit()
+        {
+            CelBodyData data;
+            using (Stream stream = File.OpenRead(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "system.xml")))
+                data = (CelBodyData)new XmlSerializer(typeof(CelBodyData)).Deserialize(stream);
+            data.postDeserializationRecursive();
+            CelBody sun = CelBody.createFromCelBodyData(data);
+            CelBody earth = sun.getByName("Earth"), moon = sun.getByName("Moon");
+            int moves = 0;
+            moon.positionChanged += delegate { moves++; };
+            double mjdSeconds = 60000 * 86400.0;
+
+            sun.calcStateVectorRecursive(mjdSeconds);
+
+            Vector3d relative, velocity;
+            moon.orbit.getStateVectorAtTime(Constants.GravitationalConstant * earth.mass, mjdSeconds - moon.orbitEpoch, out relative, out velocity);
+            Assert.Equal(1, moves);
+            Assert.True((earth.position + relative - moon.position).Length() < 1e-3);
+            Assert.InRange(earth.position.Length(), 1.47e11, 1.53e11);
+            Assert.True(sun.isChildRecursive(moon));
+            Assert.False(moon.isChildRecursive(sun));
+            Assert.Null(sun.getByName("Pluto"));
+        }
+
+        [Fact]
+        public void vesselInCircularOrbitIsBackAtItsStartAfterOnePeriod()
+        {
+            using (TestSimulator simulator = new TestSimulator())
+            {
+                Controller controller = Controller.getInstance();
+                try
+                {
+                    controller.connect("127.0.0.1", simulator.port);
+                    double mu = Constants.GravitationalConstant * controller.trajectoryReferenceBody.mass;
+                    double radius = controller.vessel.initialPosition.Length();
+                    double period = 2 * Math.PI * Math.Sqrt(radius * radius * radius / mu);
+                    double epochMJD = controller.vessel.epoch / 86400;
+                    controller.endMJD = epochMJD + (period + 600) / 86400;
+                    TestSimulator.waitForTrajectory();
+
+                    controller.calcPositionsMJD(epochMJD + period / 2 / 86400);
+                    Assert.True((controller.trajectory.currentViewPosition + controller.vessel.initialPosition).Length() < 0.005 * radius);
+                    controller.calcPositionsMJD(epochMJD + period / 86400);
+                    Assert.True((controller.trajectory.currentViewPosition - controller.vessel.initialPosition).Length() < 0.005 * radius);
+                }
+                finally
+                {
+                    Controller.exit();
+                }
+            }
+        }
+
+        [Fact]
+        public void viewTimeAtTheLastNodeGivesThePositionRelativeToTheReferenceBody()
+        {
+            Trajectory trajectory = new Trajectory();
+            trajectory.referenceBody = new CelBody { mass = 5.972e24 };
+            trajectory.nodeList.Add(new TrajectoryNode(0, new Vector3d(1e11, 0, 0), new Vector3d(), new Vector3d(7e6, 0, 0), 7500, 100));
+            trajectory.nodeList.Add(new TrajectoryNode(60, new Vector3d(1e11, 4e5, 0), new Vector3d(), new Vector3d(7e6, 4e5, 0), 7500, 100));
+
+            trajectory.setViewTimeMJDSeconds(90);
+
+            Assert.Equal(new Vector3d(7e6, 4e5, 0), trajectory.currentViewPosition);
+        }
+
+        [Fact]
+        public void editingABurnAfterAClosestApproachKeepsThatApproach()
+        {
+            using (TestSimulator simulator = new TestSimulator())
+            {
+                Controller controller = Controller.getInstance();
+                try
+                {
+                    controller.connect("127.0.0.1", simulator.port);
+                    controller.endMJD = controller.vessel.epoch / 86400 + 0.1;
+                    TestSimulator.waitForTrajectory();
+                    Trajectory.ClosestTargetApproach approach = controller.trajectory.closestTargetApproaches.Single();
+                    double approachTime = approach.mjdSeconds;
+                    Assert.True(approachTime + 60 < controller.endMJD * 86400);
+
+                    controller.calcPositionsMJD((approachTime + 60) / 86400);
+                    controller.appendManeuverAtCurrentViewMJD().progradeDeltaV = 1;
+                    TestSimulator.waitForTrajectory();
+
+                    approach = controller.trajectory.closestTargetApproaches.Single();
+                    Assert.Equal("Moon", approach.target.name);
+                    Assert.Equal(approachTime, approach.mjdSeconds);
+                }
+                finally
+                {
+                    Controller.exit();
+                }
+            }
+        }
+    }
+
+    public class BurnTests
+    {
+        const double isp = 3000, thrust = 3000, emptyMass = 1000, fuel = 500;
+
+        static ManeuverList twoBurns(out Maneuver first, out Maneuver second)
+        {
+            TestSimulator.useThreadPoolContext();
+            Controller.getInstance().vessel = new VesselData { emptyMass = emptyMass, fuelMass = fuel, mainEngineISP = isp, mainEngineThrust = thrust };
+            ManeuverList list = new ManeuverList();
+            list.insertManeuver(100, out first);
+            list.insertManeuver(1000, out second);
+            first.deltaV = 300;
+            second.deltaV = 300;
+            return list;
+        }
+
+        static double burnTime(double mass, double deltaV)
+        {
+            return isp * mass / thrust * (1 - Math.Exp(-deltaV / isp));
+        }
+
+        [Fact]
+        public void burnDurationFollowsTheRocketEquationAndTheNextBurnStartsWithTheFuelLeft()
+        {
+            try
+            {
+                Maneuver first, second;
+                twoBurns(out first, out second);
+                double firstTime = burnTime(emptyMass + fuel, 300);
+                Assert.Equal(firstTime, first.duration, 6);
+                double fuelLeft = fuel - thrust / isp * firstTime;
+                Assert.Equal(fuelLeft, first.getFuelLeftAfterManeuver(), 6);
+                Assert.Equal(burnTime(emptyMass + fuelLeft, 300), second.duration, 6);
+            }
+            finally
+            {
+                Controller.exit();
+            }
+        }
+
+        [Fact]
+        public void movingTheSecondBurnUpMakesItTheHeadOfTheList()
+        {
+            try
+            {
+                Maneuver first, second;
+                ManeuverList list = twoBurns(out first, out second);
+                list.moveManeuverUp(second);
+                Assert.Same(second, list.first);
+                Assert.Equal(new[] { second, first }, list.Cast<Maneuver>());
+            }
+            finally
+            {
+                Controller.exit();
+            }
+        }
+
+        [Fact]
+        public void updatedVesselFuelFlowsFromTheFirstBurnAhead()
+        {
+            try
+            {
+                Maneuver first, second;
+                ManeuverList list = twoBurns(out first, out second);
+                list.updateVesselData(new VesselData { emptyMass = emptyMass, fuelMass = 400, mainEngineISP = isp, mainEngineThrust = thrust });
+                Assert.Equal(400, first.getFuelAtMjd(first.mjdSecondsStart), 6);
+                Assert.Equal(first.getFuelLeftAfterManeuver(), second.getFuelAtMjd(second.mjdSecondsStart), 6);
+            }
+            finally
+            {
+                Controller.exit();
+            }
+        }
+    }
+}
