@@ -331,9 +331,9 @@ namespace Orbiter_Navigator.Model
                 Maneuver last = null;
                 while (itr != null)
                 {
-                    // Ends as the last maneuver ending at or after the vessel epoch; fuel is
-                    // recomputed from there.
-                    if (itr.mjdSecondsEnd >= vessel.epoch) last = itr;
+                    // Ends as the first maneuver ending at or after the vessel epoch; fuel is
+                    // recomputed from there and passed down the chain.
+                    if (last == null && itr.mjdSecondsEnd >= vessel.epoch) last = itr;
                     itr.vessel = vessel;
                     itr = itr.next;
                 }
@@ -361,9 +361,9 @@ namespace Orbiter_Navigator.Model
             if (mn != null) mn.previous = pp;
             pp.next = mn;
             maneuver.previous = ppp;
-            // With no maneuver before pp, the head is not changed here, so _first still refers to
-            // pp even though the moved maneuver now comes first.
+            // With no maneuver before pp, the moved maneuver becomes the head.
             if (ppp != null) ppp.next = maneuver;
+            else _first = maneuver;
             maneuver.next = pp;
             pp.previous = maneuver;
 

@@ -127,9 +127,7 @@ namespace Orbiter_Navigator.Model
                     // are held.
                     if (beforeIndex == nodeList.Count - 1)
                     {
-                        // This branch takes the node's position, while interpolation below uses
-                        // refRelativePosition.
-                        currentViewPosition = nodeList[beforeIndex].position;
+                        currentViewPosition = nodeList[beforeIndex].refRelativePosition;
                         currentRefRelVelocity = nodeList[beforeIndex].refRelativeVelocity;
                         currentFuelLeft = nodeList[beforeIndex].fuelLeft;
                     }

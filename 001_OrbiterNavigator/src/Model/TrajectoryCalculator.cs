@@ -363,9 +363,6 @@ namespace Orbiter_Navigator.Model
                     trajectory.maneuverSections.RemoveRange(firstInvalidMNSectionIndex,
                         trajectory.maneuverSections.Count - firstInvalidMNSectionIndex);
                 }
-                // This clears every approach, including those kept by the RemoveRange above. It
-                // also makes currentTargetIndex count from the start for new records.
-                trajectory.closestTargetApproaches.Clear();
             }
 
             // Start stopwatch to periodically update trajectory view while calculating.
