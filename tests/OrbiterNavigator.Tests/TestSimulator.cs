@@ -52,11 +52,16 @@ namespace OrbiterNavigator.Tests
         /// </summary>
         internal static void waitForTrajectory()
         {
-            object calc = typeof(Controller).GetField("trajectoryCalc", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Controller.getInstance());
-            Thread thread = (Thread)calc.GetType().GetField("trajectoryCalculationThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(calc);
+            Thread thread = calculationThread(Controller.getInstance());
             while (thread != null && !thread.Join(10))
                 pump();
             pump();
+        }
+
+        internal static Thread calculationThread(Controller controller)
+        {
+            object calc = typeof(Controller).GetField("trajectoryCalc", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(controller);
+            return (Thread)calc.GetType().GetField("trajectoryCalculationThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(calc);
         }
 
         /// <summary>
