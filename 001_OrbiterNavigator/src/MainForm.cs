@@ -314,11 +314,13 @@ namespace Orbiter_Navigator
         #endregion
 
         #region burn files
+        const string burnFileFilter = "Burn lists (*.xml)|*.xml|All files (*.*)|*.*";
+
         internal void saveButton_Click(object sender, EventArgs e)
         {
             using (SaveFileDialog dialog = new SaveFileDialog())
             {
-                dialog.Filter = "Burn lists (*.xml)|*.xml|All files (*.*)|*.*";
+                dialog.Filter = burnFileFilter;
                 if (dialog.ShowDialog(this) == DialogResult.OK)
                     saveManeuvers(dialog.FileName);
             }
@@ -335,7 +337,7 @@ namespace Orbiter_Navigator
         {
             using (OpenFileDialog dialog = new OpenFileDialog())
             {
-                dialog.Filter = "Burn lists (*.xml)|*.xml|All files (*.*)|*.*";
+                dialog.Filter = burnFileFilter;
                 if (dialog.ShowDialog(this) == DialogResult.OK)
                     loadManeuvers(dialog.FileName);
             }
