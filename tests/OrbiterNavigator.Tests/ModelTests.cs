@@ -119,8 +119,13 @@ namespace OrbiterNavigator.Tests
         }
     }
 
-    public class BurnTests
+    public class BurnTests : IDisposable
     {
+        public void Dispose()
+        {
+            Controller.exit();
+        }
+
         const double isp = 3000, thrust = 3000, emptyMass = 1000, fuel = 500;
 
         static ManeuverList twoBurns(out Maneuver first, out Maneuver second)
@@ -143,54 +148,33 @@ namespace OrbiterNavigator.Tests
         [Fact]
         public void burnDurationFollowsTheRocketEquationAndTheNextBurnStartsWithTheFuelLeft()
         {
-            try
-            {
-                Maneuver first, second;
-                twoBurns(out first, out second);
-                double firstTime = burnTime(emptyMass + fuel, 300);
-                Assert.Equal(firstTime, first.duration, 6);
-                double fuelLeft = fuel - thrust / isp * firstTime;
-                Assert.Equal(fuelLeft, first.getFuelLeftAfterManeuver(), 6);
-                Assert.Equal(burnTime(emptyMass + fuelLeft, 300), second.duration, 6);
-            }
-            finally
-            {
-                Controller.exit();
-            }
+            Maneuver first, second;
+            twoBurns(out first, out second);
+            double firstTime = burnTime(emptyMass + fuel, 300);
+            Assert.Equal(firstTime, first.duration, 6);
+            double fuelLeft = fuel - thrust / isp * firstTime;
+            Assert.Equal(fuelLeft, first.getFuelLeftAfterManeuver(), 6);
+            Assert.Equal(burnTime(emptyMass + fuelLeft, 300), second.duration, 6);
         }
 
         [Fact]
         public void movingTheSecondBurnUpMakesItTheHeadOfTheList()
         {
-            try
-            {
-                Maneuver first, second;
-                ManeuverList list = twoBurns(out first, out second);
-                list.moveManeuverUp(second);
-                Assert.Same(second, list.first);
-                Assert.Equal(new[] { second, first }, list.Cast<Maneuver>());
-            }
-            finally
-            {
-                Controller.exit();
-            }
+            Maneuver first, second;
+            ManeuverList list = twoBurns(out first, out second);
+            list.moveManeuverUp(second);
+            Assert.Same(second, list.first);
+            Assert.Equal(new[] { second, first }, list.Cast<Maneuver>());
         }
 
         [Fact]
         public void updatedVesselFuelFlowsFromTheFirstBurnAhead()
         {
-            try
-            {
-                Maneuver first, second;
-                ManeuverList list = twoBurns(out first, out second);
-                list.updateVesselData(new VesselData { emptyMass = emptyMass, fuelMass = 400, mainEngineISP = isp, mainEngineThrust = thrust });
-                Assert.Equal(400, first.getFuelAtMjd(first.mjdSecondsStart), 6);
-                Assert.Equal(first.getFuelLeftAfterManeuver(), second.getFuelAtMjd(second.mjdSecondsStart), 6);
-            }
-            finally
-            {
-                Controller.exit();
-            }
+            Maneuver first, second;
+            ManeuverList list = twoBurns(out first, out second);
+            list.updateVesselData(new VesselData { emptyMass = emptyMass, fuelMass = 400, mainEngineISP = isp, mainEngineThrust = thrust });
+            Assert.Equal(400, first.getFuelAtMjd(first.mjdSecondsStart), 6);
+            Assert.Equal(first.getFuelLeftAfterManeuver(), second.getFuelAtMjd(second.mjdSecondsStart), 6);
         }
     }
 }
