@@ -67,6 +67,8 @@ namespace Orbiter_Navigator {
         }
 
         public bool connect(string host, int port) {
+            // The calculation thread must be stopped before the data it reads is replaced.
+            trajectoryCalc.stopCalculation();
             // Local burns and targets are discarded first so that a failed connection never leaves
             // data from a previous session.
             maneuvers.removeAllManeuvers();
@@ -91,8 +93,8 @@ namespace Orbiter_Navigator {
                     _trajectoryReferenceBody = systemTree.getById(vessel.celBodyId);
                     trajectoryCalc.vessel = vessel;
                     calcPositionsMJD(vessel.epoch / 86400 /* sec to day */);
-                    maneuvers.buildFromManeuverDataList(orbConnect.getManeuverData());
-                    List<String> tlist = orbConnect.getTargetList();
+                    maneuvers.buildFromManeuverDataList(orbConnect.getManeuverData() ?? new List<ManeuverData>());
+                    List<String> tlist = orbConnect.getTargetList() ?? new List<string>();
                     targets.Clear();
                     foreach (string name in tlist) {
                         // getByName results are added as returned, so a target name unknown to the
@@ -100,7 +102,9 @@ namespace Orbiter_Navigator {
                         targets.Add(systemTree.getByName(name));
                     }
                 }
-                if (initialisedEvent != null) { initialisedEvent(); }
+                // A reply that did not arrive drops the connection, and the connect fails.
+                con = orbConnect.connected;
+                if (con && initialisedEvent != null) { initialisedEvent(); }
             }
             return con;
         }
@@ -110,8 +114,10 @@ namespace Orbiter_Navigator {
                 // The calculation thread must be stopped before the system tree and vessel it
                 // reads are replaced.
                 trajectoryCalc.stopCalculation();    // stop the trajectory calculation thread
-                systemTree.updateFromCelBodyDataRecursive(orbConnect.getSolarSystemData());
-                vessel = orbConnect.getFocusVesselData();
+                // A reply that did not arrive leaves the tree and the vessel as they were.
+                CelBodyData systemData = orbConnect.getSolarSystemData();
+                if (systemData != null) systemTree.updateFromCelBodyDataRecursive(systemData);
+                vessel = orbConnect.getFocusVesselData() ?? vessel;
                 if (vessel != null) {
                     trajectoryCalc.systemTree = systemTree;
                     trajectoryCalc.vessel = vessel;

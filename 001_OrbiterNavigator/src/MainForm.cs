@@ -116,6 +116,8 @@ namespace Orbiter_Navigator
         internal void updateButton_Click(object sender, EventArgs e)
         {
             controller.updateSimState();
+            if (!controller.connected)
+                statusLabel.Text = "Connection lost";
             updatingFields = true;
             viewTimeTrackBar.Value = 0;
             updatingFields = false;

@@ -121,6 +121,10 @@ namespace Microsoft.Xna.Framework.Graphics
 		public void SetData<T>(T[] data) where T : struct
 		{
 		}
+
+		public void Dispose()
+		{
+		}
 	}
 
 	public class IndexBuffer
@@ -144,6 +148,10 @@ namespace Microsoft.Xna.Framework.Graphics
 	public class VertexDeclaration
 	{
 		public VertexDeclaration(GraphicsDevice graphicsDevice, VertexElement[] elements)
+		{
+		}
+
+		public void Dispose()
 		{
 		}
 	}

@@ -7,6 +7,7 @@ using Microsoft.Xna.Framework;
 using Orbiter_Navigator;
 using Orbiter_Navigator.Communication;
 using Orbiter_Navigator.Model;
+using Orbiter_Navigator.View3D;
 using Orbiter_Navigator.ViewForms;
 using Xunit;
 
@@ -139,6 +140,21 @@ namespace OrbiterNavigator.Tests
         }
 
         [Fact]
+        public void j3_updateAfterTheSimulatorDroppedTheConnectionSaysSoAndKeepsTheVessel()
+        {
+            withConnectedForm(delegate(MainForm form, TestSimulator simulator)
+            {
+                File.Delete(Path.Combine(simulator.dataDirectory, "system.xml"));
+
+                form.updateButton_Click(null, EventArgs.Empty);
+
+                Assert.Equal("Connection lost", form.statusLabel.Text);
+                Assert.Equal("Explorer", controller.vessel.name);
+                Assert.Equal(60000, form.mjdCurrent);
+            });
+        }
+
+        [Fact]
         public void j4_endTimePropagatesTheTrajectoryToIt()
         {
             withConnectedForm(delegate(MainForm form, TestSimulator simulator)
@@ -157,6 +173,7 @@ namespace OrbiterNavigator.Tests
             {
                 Vector3 earthAtEpoch = body("Earth").position.ToVector3();
                 Vector3 vesselAtEpoch = controller.trajectory.currentViewPosition.ToVector3();
+                TrajectoryRenderer marker = new TrajectoryRenderer(form.systemView3D, controller.trajectory);
 
                 form.viewTimeTrackBar.Value = 500;
 
@@ -164,6 +181,7 @@ namespace OrbiterNavigator.Tests
                 Assert.Equal(new DateTime(2023, 2, 25, 12, 0, 0), form.dtCurrent);
                 Assert.NotEqual(earthAtEpoch, body("Earth").position.ToVector3());
                 Assert.NotEqual(vesselAtEpoch, controller.trajectory.currentViewPosition.ToVector3());
+                Assert.Equal(body("Earth").position.ToVector3() + controller.trajectory.currentViewPosition.ToVector3(), marker.position);
             });
         }
 

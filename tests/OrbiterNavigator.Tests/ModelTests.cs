@@ -20,6 +20,25 @@ namespace OrbiterNavigator.Tests
             orbit.GetShape(0, out pe, out ap, out an, out dn);
             orbit.getStateVector(3.986e14, 0, out position, out velocity);
             Assert.True((pe - position).Length() < 1e-3);
+            Assert.Equal(Math.Sqrt(3.986e14 * 1.1 / (7e6 * 0.9)), velocity.Length(), 6);
+
+            new KeplerOrbit(7e6, 0, 0, 0, 0, 0).getStateVector(3.986e14, 0.5, out position, out velocity);
+            Assert.Equal(Math.Sqrt(3.986e14 / 7e6), velocity.Length(), 6);
+        }
+
+        [Fact]
+        public void openOrbitKeepsItsMeanAnomalyPastATurnAndBeforePeriapsis()
+        {
+            double mu = 3.986e14, a = -7e6, e = 2;
+            KeplerOrbit orbit = new KeplerOrbit(a, e, 0, 0, 0, 0);
+            double meanMotion = Math.Sqrt(mu / Math.Pow(-a, 3));
+            foreach (double h in new[] { 2.2, -2.2 })
+            {
+                Vector3d position, velocity;
+                orbit.getStateVectorAtTime(mu, (e * Math.Sinh(h) - h) / meanMotion, out position, out velocity);
+                Vector3d expected = new Vector3d(-a * (e - Math.Cosh(h)), -a * Math.Sqrt(e * e - 1) * Math.Sinh(h), 0);
+                Assert.True((position - expected).Length() < 1e-6 * expected.Length());
+            }
         }
 
         [Fact]
@@ -89,6 +108,44 @@ namespace OrbiterNavigator.Tests
         }
 
         [Fact]
+        public void linearAndQuadraticPropagationApplyTheBurnsThrust()
+        {
+            using (TestSimulator simulator = new TestSimulator())
+            {
+                Controller controller = Controller.getInstance();
+                try
+                {
+                    controller.connect("127.0.0.1", simulator.port);
+                    double epoch = controller.vessel.epoch;
+                    controller.endMJD = (epoch + 1200) / 86400;
+                    TestSimulator.waitForTrajectory();
+                    foreach (TrajectoryCalculator.PropagationMethod method in new[] { TrajectoryCalculator.PropagationMethod.Linear, TrajectoryCalculator.PropagationMethod.Quadratic })
+                    {
+                        Trajectory trajectory = new Trajectory();
+                        ManeuverList maneuvers = new ManeuverList();
+                        TrajectoryCalculator calculator = new TrajectoryCalculator(method, trajectory, maneuvers);
+                        calculator.systemTree = controller.systemTree;
+                        calculator.vessel = controller.vessel;
+                        calculator.recalculate(controller.endMJD * 86400);
+                        Maneuver burn;
+                        maneuvers.insertManeuver(epoch + 600, out burn);
+                        burn.referenceBody = controller.trajectoryReferenceBody;
+                        burn.progradeDeltaV = 100;
+                        TestSimulator.calculationThread(calculator).Join();
+
+                        Trajectory.Section section = trajectory.maneuverSections.Single();
+                        double gained = trajectory.nodeList[section.endIndex].refRelativeVelocity - trajectory.nodeList[section.startIndex].refRelativeVelocity;
+                        Assert.InRange(gained, 99, 101);
+                    }
+                }
+                finally
+                {
+                    Controller.exit();
+                }
+            }
+        }
+
+        [Fact]
         public void editingABurnAfterAClosestApproachKeepsThatApproach()
         {
             using (TestSimulator simulator = new TestSimulator())
@@ -155,6 +212,17 @@ namespace OrbiterNavigator.Tests
             double fuelLeft = fuel - thrust / isp * firstTime;
             Assert.Equal(fuelLeft, first.getFuelLeftAfterManeuver(), 6);
             Assert.Equal(burnTime(emptyMass + fuelLeft, 300), second.duration, 6);
+        }
+
+        [Fact]
+        public void aBurnGivenOnlyItsTotalDeltaVOrItsDurationThrustsPrograde()
+        {
+            Maneuver first, second, third;
+            ManeuverList list = twoBurns(out first, out second);
+            list.insertManeuver(5000, out third);
+            third.duration = 10;
+            foreach (Maneuver burn in new[] { first, third })
+                Assert.Equal(thrust / (emptyMass + burn.getFuelAtMjd(burn.mjdSecondsStart)), burn.getAccelerationAtMjd(burn.mjdSecondsStart).y, 9);
         }
 
         [Fact]

@@ -60,7 +60,11 @@ namespace OrbiterNavigator.Tests
 
         internal static Thread calculationThread(Controller controller)
         {
-            object calc = typeof(Controller).GetField("trajectoryCalc", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(controller);
+            return calculationThread(typeof(Controller).GetField("trajectoryCalc", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(controller));
+        }
+
+        internal static Thread calculationThread(object calc)
+        {
             return (Thread)calc.GetType().GetField("trajectoryCalculationThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(calc);
         }
 

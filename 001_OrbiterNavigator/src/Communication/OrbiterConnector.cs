@@ -49,8 +49,11 @@ namespace Orbiter_Navigator.Communication {
                 byte[] recvBuf = new byte[32];
                 int received = 0;
                 do {
-                    // The welcome must fit in 32 bytes.
-                    received += sock.Receive(recvBuf, received, 32 - received, SocketFlags.None);
+                    // The welcome must fit in 32 bytes; a closed connection or a full buffer
+                    // without ETX receives nothing more and fails the connect.
+                    int rcv = sock.Receive(recvBuf, received, 32 - received, SocketFlags.None);
+                    if (rcv == 0) throw new SocketException((int)SocketError.ConnectionReset);
+                    received += rcv;
                 } while (recvBuf[received - 1] != etx);
             }
             catch (Exception) {
@@ -63,7 +66,8 @@ namespace Orbiter_Navigator.Communication {
 
         /// <summary>
         /// Reads until a chunk contains ETX and returns the total byte count, or 0 on a socket
-        /// error. Replies must fit in 64 KiB.
+        /// error, a closed connection or a full buffer; the connection is then dropped, so that a
+        /// late reply is never read as the answer to the next request. Replies must fit in 64 KiB.
         /// </summary>
         private int receive(out byte[] rcvBuffer) {
             int rcvBufPos = 0, rcv;
@@ -72,6 +76,7 @@ namespace Orbiter_Navigator.Communication {
             do {
                 try {
                     rcv = sock.Receive(rcvBuffer, rcvBufPos, 65536 - rcvBufPos, SocketFlags.None);
+                    if (rcv == 0) throw new SocketException((int)SocketError.ConnectionReset);
                     // Only the newly received bytes are scanned for ETX.
                     for (int i = rcvBufPos + rcv - 1; i >= rcvBufPos; i--) {
                         if (rcvBuffer[i] == etx) {
@@ -81,6 +86,8 @@ namespace Orbiter_Navigator.Communication {
                     rcvBufPos += rcv;
                 } catch (SocketException e) {
                     Trace.TraceError(e.Message);
+                    sock.Close();
+                    sock = null;
                     return 0;
                 }
             } while (!etxReceived);
@@ -93,6 +100,7 @@ namespace Orbiter_Navigator.Communication {
                 sock.Send(enc.GetBytes(msgId_getSolarSystem.ToString("D2") + etxChar));
                 byte[] recvBuf;
                 int recvBufPos = receive(out recvBuf);
+                if (recvBufPos == 0) return null;
                 // The trace shows the reply up to the first ETX.
                 string headerString = enc.GetString(recvBuf);
                 Trace.TraceInformation(headerString.Substring(0, headerString.IndexOf(etxChar)));
@@ -120,6 +128,7 @@ namespace Orbiter_Navigator.Communication {
                 sock.Send(enc.GetBytes(msgId_getFocusVesselData.ToString("D2") + etxChar));
                 byte[] recvBuf;
                 int recvBufPos = receive(out recvBuf);
+                if (recvBufPos == 0) return null;
                 string headerString = enc.GetString(recvBuf);
                 Trace.TraceInformation(headerString.Substring(0, headerString.IndexOf(etxChar)));
                 Trace.Flush();
@@ -152,17 +161,15 @@ namespace Orbiter_Navigator.Communication {
 
                 try {
                     ASCIIEncoding enc = new ASCIIEncoding();
-                    // GetBuffer returns the whole internal buffer, whose capacity can exceed the
-                    // written length, so the trace and the sent payload include those trailing
-                    // bytes.
-                    string ss=enc.GetString(sbuf.GetBuffer());
+                    // ToArray holds only the written bytes, not the unused capacity of the buffer.
+                    string ss=enc.GetString(sbuf.ToArray());
                     Trace.TraceInformation(ss);
                     Trace.Flush();
 
                     // Id, payload and ETX are sent as three writes; the plug-in sees one message
                     // ending at ETX.
                     sock.Send(enc.GetBytes(msgId_setManeuverList.ToString("D2")));
-                    sock.Send(sbuf.GetBuffer());
+                    sock.Send(sbuf.ToArray());
                     sock.Send(new byte[] { etx });
                 } catch (SocketException e) {
                     Trace.TraceError(e.ToString());
@@ -188,6 +195,7 @@ namespace Orbiter_Navigator.Communication {
                 sock.Send(enc.GetBytes(msgId_getManeuverData.ToString("D2") + etxChar));
                 byte[] recvBuf;
                 int recvBufPos = receive(out recvBuf);
+                if (recvBufPos == 0) return null;
                 string headerString = enc.GetString(recvBuf);
                 Trace.TraceInformation(headerString.Substring(0, headerString.IndexOf(etxChar)));
                 Trace.Flush();
@@ -219,12 +227,12 @@ namespace Orbiter_Navigator.Communication {
 
                 try {
                     ASCIIEncoding enc = new ASCIIEncoding();
-                    string ss = enc.GetString(sbuf.GetBuffer());
+                    string ss = enc.GetString(sbuf.ToArray());
                     Trace.TraceInformation(ss);
                     Trace.Flush();
 
                     sock.Send(enc.GetBytes(msgId_setTargetList.ToString("D2")));
-                    sock.Send(sbuf.GetBuffer());
+                    sock.Send(sbuf.ToArray());
                     sock.Send(new byte[] { etx });
                 } catch (SocketException e) {
                     Trace.TraceError(e.ToString());
@@ -241,6 +249,7 @@ namespace Orbiter_Navigator.Communication {
                 sock.Send(enc.GetBytes(msgId_getTargetList.ToString("D2") + etxChar));
                 byte[] recvBuf;
                 int recvBufPos = receive(out recvBuf);
+                if (recvBufPos == 0) return null;
                 string headerString = enc.GetString(recvBuf);
                 Trace.TraceInformation(headerString.Substring(0, headerString.IndexOf(etxChar)));
                 Trace.Flush();

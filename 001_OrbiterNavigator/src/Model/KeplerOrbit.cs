@@ -204,8 +204,12 @@ namespace Orbiter_Navigator.Model
             double n = Math.Sqrt(mu / Math.Pow(Math.Abs(a), 3.0));
             double meanAnomaly = timeSinceEpoch * n;
 
-            // L - omegab is the mean anomaly at epoch. C# % keeps the sign of the dividend, so
-            // negatives are lifted into [0, 2π): -1 becomes 5.283.
+            // L - omegab is the mean anomaly at epoch. An open orbit does not repeat, so its mean
+            // anomaly is not wrapped.
+            if (e >= 1.0)
+                return L - omegab + meanAnomaly;
+            // C# % keeps the sign of the dividend, so negatives are lifted into [0, 2π): -1
+            // becomes 5.283.
             double value = (L - omegab + meanAnomaly) % (2.0 * Math.PI);
             while (value < 0)
                 value += Math.PI * 2.0;
@@ -252,10 +256,6 @@ namespace Orbiter_Navigator.Model
                 }
                 else // hyperbola
                 {
-                    // The starting estimate is a mean anomaly wrapped into [0, 2π). An estimate
-                    // above π is shifted down one turn before the step.
-                    if (eccentricAnomalyEstimate > Math.PI) // trim overflow
-                        eccentricAnomalyEstimate -= Math.PI * 2.0;
                     // Newton step on the hyperbolic Kepler equation M = e·sinh(H) - H.
                     eccentricAnomalyEstimate -= (eccentricity * Math.Sinh(eccentricAnomalyEstimate) - eccentricAnomalyEstimate - meanAnomaly) / (eccentricity * Math.Cosh(eccentricAnomalyEstimate) - 1.0);
                     f = eccentricity * Math.Sinh(eccentricAnomalyEstimate) - eccentricAnomalyEstimate;
@@ -267,10 +267,13 @@ namespace Orbiter_Navigator.Model
                 numIterations++;
             } while ((numIterations < maxIterations) && (Math.Abs(relativeError) > Math.Abs(maxRelativeError)));
 
-            // The result is wrapped into [0, 2π), the hyperbolic anomaly included.
-            eccentricAnomalyEstimate %= (Math.PI * 2);
-            if (eccentricAnomalyEstimate < 0)
-                eccentricAnomalyEstimate += 2 * Math.PI;
+            // The elliptic result is wrapped into [0, 2π); the hyperbolic anomaly does not repeat.
+            if (e < 1.0)
+            {
+                eccentricAnomalyEstimate %= (Math.PI * 2);
+                if (eccentricAnomalyEstimate < 0)
+                    eccentricAnomalyEstimate += 2 * Math.PI;
+            }
             return eccentricAnomalyEstimate;
         }
 
@@ -293,8 +296,9 @@ namespace Orbiter_Navigator.Model
             }
             else // Hyperbola
             {
-                // Acos yields a value in [0, π] only.
-                return Math.Acos((Math.Cosh(eccentricAnomaly) - e) / (1.0 - e * Math.Cosh(eccentricAnomaly)));
+                // Acos yields a value in [0, π] only; the sign of the anomaly tells the inbound
+                // branch before periapsis.
+                return Math.Sign(eccentricAnomaly) * Math.Acos((Math.Cosh(eccentricAnomaly) - e) / (1.0 - e * Math.Cosh(eccentricAnomaly)));
             }
         }
 
@@ -374,8 +378,8 @@ namespace Orbiter_Navigator.Model
             x = Vector3d.Normalize(position);
 
             // Radial speed sqrt(v² - vt²), with its sign taken from sin ν: outward after
-            // periapsis, inward before.
-            x *= (Math.Sqrt(rscale - vs.LengthSquared()) * Math.Sin(trueAnomaly) / Math.Abs(Math.Sin(trueAnomaly)));
+            // periapsis, inward before, none at the apsides. A rounding below zero counts as none.
+            x *= (Math.Sqrt(Math.Max(0, rscale - vs.LengthSquared())) * Math.Sign(Math.Sin(trueAnomaly)));
             velocity = vs + x;
         }
 

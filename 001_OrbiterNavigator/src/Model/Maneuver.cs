@@ -60,13 +60,14 @@ namespace Orbiter_Navigator.Model
 				// ln(1000/900) ≈ 316.
 				double deltaV = _vessel.mainEngineISP * Math.Log(vesselMass / (vesselMass - (value - mjdSecondsStart) * _vessel.mainEngineThrust / _vessel.mainEngineISP));
 				// Keeps the thrust direction and only rescales it; a zero vector defaults to pure
-				// prograde (y).
+				// prograde (y), and so does the thrust direction.
 				if (_deltaVVec.Length() > 0)
 					_deltaVVec *= deltaV / _deltaVVec.Length();
 				else
 				{
 					_deltaVVec.y = deltaV;
 					_deltaVVec.x = _deltaVVec.z = 0;
+					ThrustDir = new Vector3d(0, Math.Sign(deltaV), 0);
 				}
 				_mjdSecondsEnd = value;
 				// Later burns start with whatever fuel this one leaves, so a change here flows
@@ -118,6 +119,7 @@ namespace Orbiter_Navigator.Model
 				{
 					_deltaVVec.y = value;
 					_deltaVVec.x = _deltaVVec.z = 0;
+					ThrustDir = new Vector3d(0, Math.Sign(value), 0);
 				}
 				updateMJDEndForDeltaV();
 			}

@@ -840,12 +840,13 @@ namespace Orbiter_Navigator.Model
             double mjdSeconds, double dt,
             out Vector3d newPosition, out Vector3d newVelocity)
         {
-            // Linear and quadratic use gravity only. Maneuver thrust enters propagation only
-            // through RungeKutta4, although all three methods shorten their step during burns.
-            Vector3d accelInit = getGravityAccelerationSum(initialPosition, mjdSeconds);
+            // Gravity plus the thrust of the current maneuver, as in RungeKutta4.
+            Vector3d accelInit = getGravityAccelerationSum(initialPosition, mjdSeconds) +
+                getManeuverAcceleration(mjdSeconds, initialPosition, initialVelocity);
             // accelInter is the acceleration at the end of dt
             Vector3d intermediate = initialPosition + initialVelocity * dt + accelInit * (0.5 * dt * dt);
-            Vector3d accelInter = getGravityAccelerationSum(intermediate, mjdSeconds + dt);
+            Vector3d accelInter = getGravityAccelerationSum(intermediate, mjdSeconds + dt) +
+                getManeuverAcceleration(mjdSeconds + dt, intermediate, initialVelocity + accelInit * dt);
             // This uses trapezoidal averaging of the acceleration at the start and at a predicted
             // end point.
             Vector3d accelFinal = (accelInit + accelInter) * (0.5 * dt);
@@ -878,13 +879,16 @@ namespace Orbiter_Navigator.Model
             double h = dt * 0.5;
             double h2 = dt * dt;
             double h3 = h2 * dt;
-            Vector3d accelInit = getGravityAccelerationSum(initialPosition, mjdSeconds);
+            Vector3d accelInit = getGravityAccelerationSum(initialPosition, mjdSeconds) +
+                getManeuverAcceleration(mjdSeconds, initialPosition, initialVelocity);
             // accelInter is the acceleration in the middle of dt
             Vector3d intermediate = initialPosition + initialVelocity * h + accelInit * (0.5 * h * h);
-            Vector3d accelInter = getGravityAccelerationSum(intermediate, mjdSeconds + h);
+            Vector3d accelInter = getGravityAccelerationSum(intermediate, mjdSeconds + h) +
+                getManeuverAcceleration(mjdSeconds + h, intermediate, initialVelocity + accelInit * h);
             // accelFinal is the acceleration at the end of dt
             Vector3d finalPos = initialPosition + initialVelocity * dt + accelInter * (0.5 * h2);
-            Vector3d accelFinal = getGravityAccelerationSum(finalPos, mjdSeconds + dt);
+            Vector3d accelFinal = getGravityAccelerationSum(finalPos, mjdSeconds + dt) +
+                getManeuverAcceleration(mjdSeconds + dt, finalPos, initialVelocity + accelInter * dt);
 
             // The acceleration is fitted as a quadratic a0 + b*t + c*t^2 through the samples at 0,
             // dt/2 and dt. d and e are that fit integrated once and twice.

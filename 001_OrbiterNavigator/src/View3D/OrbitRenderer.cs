@@ -78,6 +78,7 @@ namespace Orbiter_Navigator.View3D
 			for (int i = 0; i < points.Length; i++)
 				vertices[i] = new VertexPositionColor(points[i].ToVector3(), new Color(0, 0.2f, 0));
 
+			vertBuf.Dispose();
 			vertBuf = new VertexBuffer(control.GraphicsDevice, VertexPositionColor.SizeInBytes * vertices.Length, BufferUsage.WriteOnly);
 			vertBuf.SetData(vertices);
 		}

@@ -300,6 +300,9 @@ namespace Orbiter_Navigator.View3D
                 verts[i - startIndex] = new VertexPosition(shape[i].ToVector3());
             }
             numVertices = verts.Length;
+            // The buffers of an earlier update are released before they are replaced.
+            if (vertBuf != null) vertBuf.Dispose();
+            if (vertDecl != null) vertDecl.Dispose();
             vertBuf = new VertexBuffer(control.GraphicsDevice,
                 VertexPosition.SizeInBytes * verts.Length,
                 BufferUsage.WriteOnly);

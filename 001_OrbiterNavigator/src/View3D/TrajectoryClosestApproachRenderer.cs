@@ -160,7 +160,8 @@ namespace Orbiter_Navigator.View3D
             }
 
             // A new buffer is created on every position change, because the vertex data changes
-            // each time.
+            // each time; the previous one is released.
+            vertBuf.Dispose();
             vertBuf = new VertexBuffer(control.GraphicsDevice, VertexPositionColor.SizeInBytes * vertices.Length, BufferUsage.WriteOnly);
             vertBuf.SetData(vertices);
         }

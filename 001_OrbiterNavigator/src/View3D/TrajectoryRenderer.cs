@@ -85,14 +85,14 @@ namespace Orbiter_Navigator.View3D
             this.control = control;
             this.trajectory = trajectory;
             trajectory.changed += new Model.Trajectory.Changed(trajectory_changed);
+            referenceBodyPositionChangedDelegate = new Model.CelBody.PositionChanged(referenceBody_positionChanged);
             // Runs the path handler once so the sections and markers exist before the first
-            // repaint.
+            // repaint; it subscribes the delegate above to the reference body.
             trajectory_changed(Model.Trajectory.ChangedData.TRAJECTORY_PATH);
             vertDeclVessel = new VertexDeclaration(control.GraphicsDevice, VertexPositionColor.VertexElements);
             effect = new BasicEffect(control.GraphicsDevice, (EffectPool)null);
             this.effect.VertexColorEnabled = true;
             CreateVesselRepresentation(control.GraphicsDevice);
-            referenceBodyPositionChangedDelegate = new Model.CelBody.PositionChanged(referenceBody_positionChanged);
             this.trajectoryReferenceBody = trajectory.referenceBody;
 
             infoSpriteBatch = new SpriteBatch(control.GraphicsDevice);
@@ -247,6 +247,8 @@ namespace Orbiter_Navigator.View3D
                                 }
                                 this.trajectoryReferenceBody = trajectory.referenceBody;
                                 this.trajectoryReferenceBody.positionChanged += this.referenceBodyPositionChangedDelegate;
+                                // Takes the new body's position now, not when it next moves.
+                                referenceBody_positionChanged();
 
                                 // The marker list is resized to the approach count, so each
                                 // approach ii is drawn by marker ii.
