@@ -1,151 +1,221 @@
-using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+
 using Orbiter_Navigator.VectorMath;
 
-namespace Orbiter_Navigator.Model {
+namespace Orbiter_Navigator.Model
+{
     /// <summary>
-    /// Plain data record filled by XML deserialization of the focused vessel reply; epoch is in
-    /// seconds (callers divide by 86400 to get MJD) and celBodyId names the body the state vectors
-    /// are relative to.
+    /// Planned path as time-ordered nodes; the lookups below assume nodes are sorted by ascending
+    /// mjdSeconds.
     /// </summary>
-    public class VesselData {
-        public string name;
-        public double emptyMass;
-        public double fuelMass;
-        public double mainEngineISP;
-        public double mainEngineThrust;
+    public class Trajectory
+    {
 
-        public VectorMath.Vector3d initialPosition;
-        public VectorMath.Vector3d initialVelocity;
-        public double epoch;
-        public int celBodyId;
-    }
+        public delegate void Changed(ChangedData changedData);
+        public enum ChangedData
+        {
+            TRAJECTORY_PATH,
+            CURRENT_POSITION,
+        }
+        private Changed changedHandlers;
 
-    /// <summary>
-    /// Wraps a CelBody in order to precompute a few parameters for state vector calculations
-    /// </summary>
-    class CelBodyTrajectoryWrapper {
-        private const double sgiDistanceThreshold = 1000.0;
-
-        public CelBody body;
-        public CelBodyTrajectoryWrapper parent;
-        public double sgiDistanceSquared;
-        public double periapsisMinusSGIDistSquared;
-        public double apoapsisPlusSGIDistSquared;
-        public List<CelBodyTrajectoryWrapper> children = new List<CelBodyTrajectoryWrapper>();
-
-        private double vectorCacheMJDSeconds;
-        private Vector3d positionAtTime;
-        private Vector3d velocityAtTime;
-
+        private List<TrajectoryNode> _nodeList = new List<TrajectoryNode>(1000);
         /// <summary>
-        /// Builds the wrapper tree breadth-first from the given root; every wrapper is constructed
-        /// after its parent, which the constructor needs because it reads parent.body.mass.
+        /// Replacing the list notifies listeners and re-evaluates the current view time against the
+        /// new nodes.
         /// </summary>
-        public static CelBodyTrajectoryWrapper wrapCelBodies(CelBody celBodies) {
-
-            CelBodyTrajectoryWrapper root = new CelBodyTrajectoryWrapper(celBodies, null);
-            Queue<CelBodyTrajectoryWrapper> openList=new Queue<CelBodyTrajectoryWrapper>();
-
-            openList.Enqueue(root);
-            while (openList.Count>0) {
-                CelBodyTrajectoryWrapper cWrap = openList.Dequeue();
-                CelBodyTrajectoryWrapper cChild;
-                foreach (CelBody body in cWrap.body.children) {
-                    cChild = new CelBodyTrajectoryWrapper(body,cWrap);
-                    cWrap.children.Add(cChild);
-                    openList.Enqueue(cChild);
-                }     
+        public List<TrajectoryNode> nodeList {
+            get {
+                return _nodeList;
             }
-            return root;
-        }
-
-        /// <summary>
-        /// Precomputes the squared gravity-influence radius and a squared distance band around the
-        /// orbit so callers can compare against squared distances without square roots.
-        /// </summary>
-        public CelBodyTrajectoryWrapper(CelBody body, CelBodyTrajectoryWrapper parent) {
-            this.body = body;
-            this.parent = parent;
-            if (parent == null) {   //Root of the tree
-                // The root has no parent orbit, so its influence covers everything and the band
-                // spans from 0 to effectively infinity.
-                sgiDistanceSquared = 1e80; // For star this is infinite
-                periapsisMinusSGIDistSquared = 0;
-                apoapsisPlusSGIDistSquared = 1e80;
-            } else {
-                // Squared radius grows with a^2 and the mass ratio; e.g. a body of 1/1000 its
-                // parent's mass at a = 1e9 m gives 1000 * 1e18 / 1000 = 1e18 m^2, i.e. a radius of
-                // 1e9 m.
-                sgiDistanceSquared = sgiDistanceThreshold * body.mass * body.orbit.a * body.orbit.a / parent.body.mass;
-                // Clamped at 0 so a radius larger than the periapsis distance yields an inner
-                // bound of zero instead of squaring a negative.
-                periapsisMinusSGIDistSquared = Math.Pow(Math.Max(0,(body.orbit.a * (1 - body.orbit.e) - Math.Sqrt(sgiDistanceSquared))),2);
-                apoapsisPlusSGIDistSquared = Math.Pow(body.orbit.a * (1 + body.orbit.e) + Math.Sqrt(sgiDistanceSquared),2);
+            set {
+                _nodeList = value;
+                OnTrajectoryUpdated();
             }
         }
 
-        public VectorMath.Vector3d getPositionAtTime(double mjdSeconds) {
-            // The cache is keyed by exact time equality and shared by both getters; both outputs
-            // are refreshed together so position and velocity always match the same time.
-            if (mjdSeconds != vectorCacheMJDSeconds) {
-                body.getStateVectorsAtTime(mjdSeconds, out positionAtTime, out velocityAtTime);
-                vectorCacheMJDSeconds = mjdSeconds;
-            }
-            if (parent != null) {
-                // Cached vectors are relative to the parent, so the absolute value is the sum
-                // along the whole chain up to the root.
-                return positionAtTime + parent.getPositionAtTime(mjdSeconds);
-            }
-            return positionAtTime;
+        public class Section
+        {
+            public Maneuver maneuver;
+            public int startIndex;
+            public int endIndex;
         }
 
-        public VectorMath.Vector3d getVelocityAtTime(double mjdSeconds) {
-            if (mjdSeconds != vectorCacheMJDSeconds) {
-                body.getStateVectorsAtTime(mjdSeconds, out positionAtTime, out velocityAtTime);
-                vectorCacheMJDSeconds = mjdSeconds;
+        public List<Section> maneuverSections = new List<Section>();
+
+        public class ClosestTargetApproach
+        {
+            public CelBody target;
+            public Vector3d targetPosition = new Vector3d();
+            public double distance = double.MaxValue;
+            public double mjdSeconds;
+            public int nodeIndex = -1;
+            public double inclination;
+            public double relVelocity;
+
+            public ClosestTargetApproach(CelBody target)
+            {
+                this.target = target;
             }
-            if (parent != null) {
-                return velocityAtTime + parent.getVelocityAtTime(mjdSeconds);
-            }
-            return velocityAtTime;
         }
 
-        /// <summary>
-        /// Depth-first search; returns the first match in pre-order, or null when no body in the
-        /// subtree has the id.
-        /// </summary>
-        internal CelBodyTrajectoryWrapper getById(int id) {
-            if(body.id==id){
-                return this;
+        public List<ClosestTargetApproach> closestTargetApproaches = new List<ClosestTargetApproach>();
+
+        public Trajectory()
+        {
+        }
+
+        public Vector3d[] getShape()
+        {
+            lock (this)
+            {
+                if (nodeList.Count == 0)
+                    return null;
+
+                Vector3d[] result = new Vector3d[nodeList.Count];
+
+                int i = 0;
+                foreach (TrajectoryNode node in nodeList)
+                    result[i++] = node.refRelativePosition;
+
+                return result;
             }
-            CelBodyTrajectoryWrapper result;
-            if (children.Count != 0) {
-                foreach (CelBodyTrajectoryWrapper descendant in children) {
-                    if ((result = descendant.getById(id)) != null) {
-                        return result;
+        }
+
+        public Vector3d[] getDebugShape()
+        {
+            lock (this)
+            {
+                if (nodeList.Count == 0)
+                    return null;
+
+                Vector3d[] result = new Vector3d[nodeList.Count];
+
+                int i = 0;
+                foreach (TrajectoryNode node in nodeList)
+                    result[i++] = node.refRelativePosition;
+
+                return result;
+            }
+        }
+
+        public Vector3d currentViewPosition;
+        public double currentRefRelVelocity;
+        public double currentFuelLeft;
+        public double currentOrbitalEnergyPUM;
+
+        private double currentViewMJDSeconds;
+        internal void setViewTimeMJDSeconds(double mjdSeconds)
+        {
+            lock (this)
+            {
+                // Finds the last node strictly earlier than the time; if the next node is exactly
+                // at the time, that node is used instead, so a time at a node gives that node's
+                // values.
+                int beforeIndex = findNodeIndexBeforeMJD(mjdSeconds);
+
+                if (nodeList.Count >= beforeIndex + 2
+                     && nodeList[beforeIndex + 1].mjdSeconds == mjdSeconds)
+                    beforeIndex++;
+
+                // -1 means the time is at or before the first node, or the list is empty; all
+                // values are then cleared.
+                if (beforeIndex != -1)
+                {
+                    // At or past the last node nothing is extrapolated and the last node's values
+                    // are held.
+                    if (beforeIndex == nodeList.Count - 1)
+                    {
+                        currentViewPosition = nodeList[beforeIndex].refRelativePosition;
+                        currentRefRelVelocity = nodeList[beforeIndex].refRelativeVelocity;
+                        currentFuelLeft = nodeList[beforeIndex].fuelLeft;
                     }
+                    else
+                    {
+                        // Linear blend between the two nodes, e.g. nodes at 100 s and 200 s viewed
+                        // at 150 s give factor 0.5.
+                        double factor = (mjdSeconds - nodeList[beforeIndex].mjdSeconds) / (nodeList[beforeIndex + 1].mjdSeconds - nodeList[beforeIndex].mjdSeconds);
+                        currentViewPosition = nodeList[beforeIndex].refRelativePosition + (nodeList[beforeIndex + 1].refRelativePosition - nodeList[beforeIndex].refRelativePosition) * factor;
+                        currentRefRelVelocity = nodeList[beforeIndex].refRelativeVelocity + (nodeList[beforeIndex + 1].refRelativeVelocity - nodeList[beforeIndex].refRelativeVelocity) * factor;
+                        currentFuelLeft = nodeList[beforeIndex].fuelLeft + (nodeList[beforeIndex + 1].fuelLeft - nodeList[beforeIndex].fuelLeft) * factor;
+                    }
+                    // Specific orbital energy v²/2 − GM/r, with G in SI units; r is the length of
+                    // the view position, so it is measured from the origin of that vector.
+                    currentOrbitalEnergyPUM = currentRefRelVelocity * currentRefRelVelocity * 0.5 - 6.67259e-11 * referenceBody.mass / currentViewPosition.Length();
+                }
+                else
+                {
+                    currentViewPosition = null;
+                    currentRefRelVelocity = 0;
+                    currentFuelLeft = 0;
+                    currentOrbitalEnergyPUM = 0;
                 }
             }
-            return null;
+            // Stored outside the lock so OnTrajectoryUpdated can replay the same time after the
+            // path changes.
+            currentViewMJDSeconds = mjdSeconds;
+            if (changedHandlers != null)
+            {
+                changedHandlers(ChangedData.CURRENT_POSITION);
+            }
+        }
+
+        public CelBody referenceBody;
+
+        /// <summary>
+        /// Binary search that keeps nodeList[left] &lt; time and nodeList[right] &gt;= time (or
+        /// right == Count); nodeList[0] &lt; time holds from the check above.
+        /// </summary>
+        internal int findNodeIndexBeforeMJD(double mjdSeconds)
+        {
+            if (nodeList.Count == 0 || nodeList[0].mjdSeconds >= mjdSeconds)
+                return -1;
+
+            int left = 0;
+            int right = nodeList.Count;
+
+            while (right - left > 1)
+            {
+                int mid = left + ((right - left) / 2);
+
+                if (nodeList[mid].mjdSeconds < mjdSeconds)
+                    left = mid;
+                else
+                    right = mid;
+            }
+
+            return left;
         }
 
         /// <summary>
-        /// Matches by reference, not by id or name.
+        /// Synchronized accessors lock the instance while the handler chain is changed.
         /// </summary>
-        internal CelBodyTrajectoryWrapper getByCelBody(CelBody body) {
-            if (this.body==body) {
-                return this;
+        public event Changed changed
+        {
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            add
+            {
+                changedHandlers += value;
             }
-            CelBodyTrajectoryWrapper result;
-            if (children.Count > 0) {
-                foreach (CelBodyTrajectoryWrapper descendant in children) {
-                    if ((result = descendant.getByCelBody(body)) != null) {
-                        return result;
-                    }
-                }
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            remove
+            {
+                changedHandlers -= value;
             }
-            return null;
+        }
+
+        /// <summary>
+        /// Path listeners are told first, then the current position is recomputed, which raises a
+        /// second CURRENT_POSITION notification.
+        /// </summary>
+        public void OnTrajectoryUpdated()
+        {
+            if (changedHandlers != null)
+            {
+                changedHandlers(ChangedData.TRAJECTORY_PATH);
+            }
+            setViewTimeMJDSeconds(currentViewMJDSeconds);
         }
     }
 }
