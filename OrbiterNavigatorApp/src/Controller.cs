@@ -27,7 +27,7 @@ namespace Orbiter_Navigator {
             // Changing the reference body restarts propagation to the current end time, converted
             // from days to seconds.
             set { _trajectoryReferenceBody = value;
-                trajectoryCalc.recalculate(_endMJD * 86400);
+                trajectoryCalc.recalculate(_endMJD * Constants.SecondsPerDay);
             }
         }
 
@@ -92,7 +92,7 @@ namespace Orbiter_Navigator {
                     // calculator has its vessel.
                     _trajectoryReferenceBody = systemTree.getById(vessel.celBodyId);
                     trajectoryCalc.vessel = vessel;
-                    calcPositionsMJD(vessel.epoch / 86400 /* sec to day */);
+                    calcPositionsMJD(vessel.epoch / Constants.SecondsPerDay);
                     maneuvers.buildFromManeuverDataList(orbConnect.getManeuverData() ?? new List<ManeuverData>());
                     List<String> tlist = orbConnect.getTargetList() ?? new List<string>();
                     targets.Clear();
@@ -122,14 +122,14 @@ namespace Orbiter_Navigator {
                     trajectoryCalc.systemTree = systemTree;
                     trajectoryCalc.vessel = vessel;
                     recalculateTrajectory();
-                    calcPositionsMJD(vessel.epoch / 86400 /* sec to day */);
+                    calcPositionsMJD(vessel.epoch / Constants.SecondsPerDay);
                     maneuvers.updateVesselData(vessel);
                 }
             }
         }
 
         public void calcPositionsMJD(double mjd) {
-            currentViewMJDSeconds = mjd * 86400;
+            currentViewMJDSeconds = mjd * Constants.SecondsPerDay;
             if (systemTree != null) {
                 systemTree.calcStateVectorRecursive(currentViewMJDSeconds);
             }
@@ -144,7 +144,7 @@ namespace Orbiter_Navigator {
             }
             set {
                 _endMJD = value;
-                trajectoryCalc.recalculate(value * 86400);
+                trajectoryCalc.recalculate(value * Constants.SecondsPerDay);
             }
         }
 
@@ -177,7 +177,7 @@ namespace Orbiter_Navigator {
         #region Controller function calls
         internal void recalculateTrajectory() {
             // endMJD is in days; the calculator expects seconds.
-            trajectoryCalc.recalculate(endMJD * 86400);
+            trajectoryCalc.recalculate(endMJD * Constants.SecondsPerDay);
         }
 
         internal void saveManeuvers(System.IO.Stream stream) {

@@ -50,7 +50,7 @@ namespace Orbiter_Navigator
 
         private double vesselEpochMJD
         {
-            get { return controller.vessel.epoch / 86400; }
+            get { return controller.vessel.epoch / Constants.SecondsPerDay; }
         }
 
         private void enableSystemControls(bool enabled)
@@ -198,7 +198,7 @@ namespace Orbiter_Navigator
             setValue(outwardUpDown, maneuver.orbitOutwardDeltaV);
             setValue(normalUpDown, maneuver.orbitNormalDeltaV);
             setValue(totalDeltaVUpDown, maneuver.deltaV);
-            setValue(startMjdUpDown, maneuver.mjdSecondsStart / 86400);
+            setValue(startMjdUpDown, maneuver.mjdSecondsStart / Constants.SecondsPerDay);
             setValue(durationUpDown, maneuver.duration);
             maneuverBodyComboBox.SelectedIndex = controller.celBodies.IndexOf(maneuver.referenceBody);
             updatingFields = false;
@@ -267,7 +267,7 @@ namespace Orbiter_Navigator
 
         internal void startMjdUpDown_ValueChanged(object sender, EventArgs e)
         {
-            editManeuver(delegate(Maneuver m) { m.mjdSecondsStart = (double)startMjdUpDown.Value * 86400; });
+            editManeuver(delegate(Maneuver m) { m.mjdSecondsStart = (double)startMjdUpDown.Value * Constants.SecondsPerDay; });
         }
 
         internal void durationUpDown_ValueChanged(object sender, EventArgs e)

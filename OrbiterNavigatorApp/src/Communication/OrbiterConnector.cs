@@ -283,8 +283,8 @@ namespace Orbiter_Navigator.Communication {
             deltaV = 0;
         }
         public ManeuverData(Maneuver maneuver) {
-            this.mjdStart = maneuver.mjdSecondsStart/86400;
-            this.mjdEnd = maneuver.mjdSecondsEnd/86400;
+            this.mjdStart = maneuver.mjdSecondsStart / Constants.SecondsPerDay;
+            this.mjdEnd = maneuver.mjdSecondsEnd / Constants.SecondsPerDay;
             // Requires a reference body; the burn is identified to the plug-in only by its body
             // name.
             this.refBodyName = maneuver.referenceBody.name;

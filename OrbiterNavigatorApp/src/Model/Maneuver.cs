@@ -319,10 +319,10 @@ namespace Orbiter_Navigator.Model
 			vesselFuelMass = _vessel.fuelMass;
 			vesselMass = _vessel.emptyMass + vesselFuelMass;
 			// ManeuverData holds times in days; multiplying by 86400 gives seconds.
-			_mjdSecondsStart = _mjdSecondsEnd = maneuverData.mjdStart * 86400d;
+			_mjdSecondsStart = _mjdSecondsEnd = maneuverData.mjdStart * Constants.SecondsPerDay;
 			ThrustDir = maneuverData.thrustDir;
 			_deltaVVec = maneuverData.thrustDir * maneuverData.deltaV;
-			_mjdSecondsEnd = maneuverData.mjdEnd * 86400d;
+			_mjdSecondsEnd = maneuverData.mjdEnd * Constants.SecondsPerDay;
 			_referenceBody = Controller.getInstance().systemTree.getByName(maneuverData.refBodyName);
 		}
 

@@ -142,7 +142,7 @@ namespace Orbiter_Navigator.Model
                     }
                     // Specific orbital energy v²/2 − GM/r, with G in SI units; r is the length of
                     // the view position, so it is measured from the origin of that vector.
-                    currentOrbitalEnergyPUM = currentRefRelVelocity * currentRefRelVelocity * 0.5 - 6.67259e-11 * referenceBody.mass / currentViewPosition.Length();
+                    currentOrbitalEnergyPUM = currentRefRelVelocity * currentRefRelVelocity * 0.5 - Constants.GravitationalConstant * referenceBody.mass / currentViewPosition.Length();
                 }
                 else
                 {

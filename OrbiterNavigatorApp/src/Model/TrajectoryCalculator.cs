@@ -217,7 +217,7 @@ namespace Orbiter_Navigator.Model
             }
 
             // Recalculate.
-            recalculate(mjdSeconds, Controller.getInstance().endMJD * 86400);
+            recalculate(mjdSeconds, Controller.getInstance().endMJD * Constants.SecondsPerDay);
         }
 
         private void initialiseStateVectors()
@@ -692,7 +692,7 @@ namespace Orbiter_Navigator.Model
             double aRadiusSqrt = gravAccel.LengthSquared();
             // The acceleration comes from Newton's law with G = 6.67259e-11, considering only the
             // SOI body. Its sign points toward the body.
-            gravAccel *= (-6.67259e-11 * curSOIBody.body.mass / Math.Pow(aRadiusSqrt, 1.5));
+            gravAccel *= (-Constants.GravitationalConstant * curSOIBody.body.mass / Math.Pow(aRadiusSqrt, 1.5));
             Vector3d vesselAccel = gravAccel + getManeuverAcceleration(mjdSeconds, currentCalcPosition, currentCalcVelocity);
             double vesselAccelSqr = vesselAccel.LengthSquared();
             if (speedDiffSqr != 0 && vesselAccelSqr != 0)
@@ -776,7 +776,7 @@ namespace Orbiter_Navigator.Model
                     double distanceLength = distance.Length();
                     accelSum += distance * (body.body.mass / (distanceLength * distanceLength * distanceLength));
                 }
-                accelerationSumCache = accelSum * 6.67259e-11;
+                accelerationSumCache = accelSum * Constants.GravitationalConstant;
                 mjdSecondsAccelerationCache = mjdSeconds;
                 positionAccelerationCache = position;
             }

@@ -206,7 +206,7 @@ namespace Orbiter_Navigator.View3D
             this.distance = closestTargetApproach.distance;
             // The approach time is in seconds; dividing by 86400 gives days for the MJD text and
             // date conversion.
-            this.mjd = closestTargetApproach.mjdSeconds/86400.0;
+            this.mjd = closestTargetApproach.mjdSeconds / Constants.SecondsPerDay;
             this.inclination = closestTargetApproach.inclination;
             this.relVelocity = closestTargetApproach.relVelocity;
 
