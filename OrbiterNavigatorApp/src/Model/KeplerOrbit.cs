@@ -57,7 +57,7 @@ namespace Orbiter_Navigator.Model
         /// <summary>
         /// Backing delegate for the changed event; it stays null until a handler is added.
         /// </summary>
-        private changedHandler ah;
+        private changedHandler changedHandlers;
 
         public KeplerOrbit()
         {
@@ -101,13 +101,13 @@ namespace Orbiter_Navigator.Model
         public Vector3d[] GetShape(int numPoints, out Vector3d pe, out Vector3d ap, out Vector3d an, out Vector3d dn)
         {
             Vector3d[] points = new Vector3d[numPoints];
-            double truelong, r;
+            double trueAnomaly, r;
             Vector3d r_vec;
             // Semi-latus rectum p = a(1 - e²). For a = 7e6 and e = 0.1, p = 6.93e6. For e = 1 with
             // a finite, p is 0 and every outline point falls on the focus.
             double p = a * (1 - e * e);
             // Argument of periapsis: longitude of periapsis minus the node longitude.
-            double oturad = omegab - theta;
+            double argumentOfPeriapsis = omegab - theta;
             // Before rotation, periapsis lies on +X of the orbital plane and apoapsis on -X.
             pe = new Vector3d(a * (1 - e), 0, 0);
             ap = new Vector3d(-a * (1 + e), 0, 0);
@@ -137,43 +137,43 @@ namespace Orbiter_Navigator.Model
                 double increment = 2.0 * max_angle / (double)(numPoints - 1);
 
                 // in the orbital plane
-                truelong = -max_angle;
+                trueAnomaly = -max_angle;
                 for (int i = 0; i < numPoints; i++)
                 {
                     // Abs keeps r positive whatever sign p has for a hyperbola.
-                    r = Math.Abs(p / (1.0 + e * Math.Cos(truelong)));
-                    r_vec = new Vector3d(Math.Cos(truelong), Math.Sin(truelong), 0.0);
+                    r = Math.Abs(p / (1.0 + e * Math.Cos(trueAnomaly)));
+                    r_vec = new Vector3d(Math.Cos(trueAnomaly), Math.Sin(trueAnomaly), 0.0);
 
                     points[i] = r_vec * r;
-                    truelong += increment;
+                    trueAnomaly += increment;
                 }
             }
 
             // The ascending node lies at true anomaly -ω in the orbital plane, and the descending
             // node at π - ω.
-            truelong = -oturad;
-            r = p / (1.0 + e * Math.Cos(truelong));
+            trueAnomaly = -argumentOfPeriapsis;
+            r = p / (1.0 + e * Math.Cos(trueAnomaly));
             // With p > 0, a non-positive radius means the conic never reaches that direction (the
             // far side of a hyperbola). The node is then reported as the origin.
             if (r <= 0.0)
                 an = new Vector3d(0.0, 0.0, 0.0);
             else
             {
-                r_vec = new Vector3d(Math.Cos(truelong), Math.Sin(truelong), 0.0);
+                r_vec = new Vector3d(Math.Cos(trueAnomaly), Math.Sin(trueAnomaly), 0.0);
                 an = r_vec * r;
             }
 
-            truelong = Math.PI - oturad;
-            r = p / (1.0 + e * Math.Cos(truelong));
+            trueAnomaly = Math.PI - argumentOfPeriapsis;
+            r = p / (1.0 + e * Math.Cos(trueAnomaly));
             if (r <= 0.0)
                 dn = new Vector3d(0.0, 0.0, 0.0);
             else
             {
-                r_vec = new Vector3d(Math.Cos(truelong), Math.Sin(truelong), 0.0);
+                r_vec = new Vector3d(Math.Cos(trueAnomaly), Math.Sin(trueAnomaly), 0.0);
                 dn = r_vec * r;
             }
 
-            Matrixd rotz = Matrixd.CreateRotationZ(oturad);
+            Matrixd rotz = Matrixd.CreateRotationZ(argumentOfPeriapsis);
             Matrixd rotx = Matrixd.CreateRotationX(i);
             Matrixd rotz2 = Matrixd.CreateRotationZ(theta);
 
@@ -314,73 +314,73 @@ namespace Orbiter_Navigator.Model
         {
             // Eliminate the possiblility of a rare condition that can
             // happen if a trajectory with an eccentricity of 1.0 is loaded from a file
-            double tmp_e = e;
-            if (tmp_e == 1.0)
+            double eccentricity = e;
+            if (eccentricity == 1.0)
             {
-                // The nudge keeps the periapsis distance vscale nonzero in the hyperbolic branch.
-                tmp_e += 0.000001;
+                // The nudge keeps the periapsis distance nonzero in the hyperbolic branch.
+                eccentricity += 0.000001;
             }
 
-            Vector3d x, v, v1, vs, val1, val2;
-            double vscale, rscale, vv;
+            Vector3d radialVelocity, nodeDirection, unitZ, transverseVelocity, angularMomentum, nodePart;
+            double periapsisDistance, speedSquared, periapsisSpeed;
             // Unit vector toward the ascending node in the global XY plane.
-            v = new Vector3d(Math.Cos(theta), Math.Sin(theta), 0.0);
-            v1 = new Vector3d(0.0, 0.0, 1.0);
+            nodeDirection = new Vector3d(Math.Cos(theta), Math.Sin(theta), 0.0);
+            unitZ = new Vector3d(0.0, 0.0, 1.0);
             // Node × Z, scaled by sin(i), with z = cos(i), gives the unit orbit normal (sin i·sin
             // θ, -sin i·cos θ, cos i).
-            val1 = Vector3d.Cross(v, v1);
+            angularMomentum = Vector3d.Cross(nodeDirection, unitZ);
 
-            val1 *= Math.Sin(i);
-            val1.z = Math.Cos(i);
-            val1 = Vector3d.Normalize(val1);
+            angularMomentum *= Math.Sin(i);
+            angularMomentum.z = Math.Cos(i);
+            angularMomentum = Vector3d.Normalize(angularMomentum);
 
-            if (tmp_e < 1.0)
+            if (eccentricity < 1.0)
             {
-                // vscale is the periapsis distance a(1 - e), and vv is the vis-viva speed there.
-                vscale = this.a * (1.0 - tmp_e * tmp_e) / (1.0 + tmp_e);
-                vv = Math.Sqrt(mu * (2.0 / vscale - 1.0 / a));
+                // The periapsis distance a(1 - e) and the vis-viva speed there.
+                periapsisDistance = this.a * (1.0 - eccentricity * eccentricity) / (1.0 + eccentricity);
+                periapsisSpeed = Math.Sqrt(mu * (2.0 / periapsisDistance - 1.0 / a));
             }
             else
             {
-                vscale = Math.Abs(this.a) * (tmp_e * tmp_e - 1.0) / (1.0 + tmp_e);
-                vv = Math.Sqrt(mu * (2.0 / vscale + 1.0 / Math.Abs(this.a)));
+                periapsisDistance = Math.Abs(this.a) * (eccentricity * eccentricity - 1.0) / (1.0 + eccentricity);
+                periapsisSpeed = Math.Sqrt(mu * (2.0 / periapsisDistance + 1.0 / Math.Abs(this.a)));
             }
 
-            // val1 becomes the angular momentum vector h = r_p·v_p.
-            val1 *= (vscale * vv);
+            // The unit normal becomes the angular momentum vector h = r_p·v_p.
+            angularMomentum *= (periapsisDistance * periapsisSpeed);
             // Argument of latitude u = ω + ν, measured from the ascending node.
-            double v2 = this.omegab - this.theta + trueAnomaly;
-            val2 = v * Math.Cos(v2);
+            double argumentOfLatitude = this.omegab - this.theta + trueAnomaly;
+            nodePart = nodeDirection * Math.Cos(argumentOfLatitude);
 
             // Direction = cos(u)·node + sin(u)·(normal × node), a unit vector in the orbital
             // plane.
-            position = Vector3d.Normalize(val1);
-            position = Vector3d.Cross(position, v);
-            position = position * Math.Sin(v2);
-            position = position + val2;
+            position = Vector3d.Normalize(angularMomentum);
+            position = Vector3d.Cross(position, nodeDirection);
+            position = position * Math.Sin(argumentOfLatitude);
+            position = position + nodePart;
             // Scaled to the conic radius p/(1 + e·cos ν).
-            if (tmp_e < 1.0)
-                position = position * (this.a * (1.0 - tmp_e * tmp_e) / (1.0 + tmp_e * Math.Cos(trueAnomaly)));
+            if (eccentricity < 1.0)
+                position = position * (this.a * (1.0 - eccentricity * eccentricity) / (1.0 + eccentricity * Math.Cos(trueAnomaly)));
             else
-                position = position * (Math.Abs(this.a) * (tmp_e * tmp_e - 1.0) / (1.0 + tmp_e * Math.Cos(trueAnomaly)));
+                position = position * (Math.Abs(this.a) * (eccentricity * eccentricity - 1.0) / (1.0 + eccentricity * Math.Cos(trueAnomaly)));
 
-            // rscale is the squared speed v² from vis-viva at the current radius.
-            if (tmp_e < 1.0)
-                rscale = mu * (2.0 / position.Length() - 1.0 / a);
+            // The squared speed v² from vis-viva at the current radius.
+            if (eccentricity < 1.0)
+                speedSquared = mu * (2.0 / position.Length() - 1.0 / a);
             else
-                rscale = mu * (2.0 / position.Length() + 1.0 / Math.Abs(a));
+                speedSquared = mu * (2.0 / position.Length() + 1.0 / Math.Abs(a));
 
             // Transverse velocity: direction h × r, magnitude |h|/r.
-            vs = Vector3d.Cross(val1, position);
-            vs = Vector3d.Normalize(vs);
-            vs *= (val1.Length() / position.Length());
+            transverseVelocity = Vector3d.Cross(angularMomentum, position);
+            transverseVelocity = Vector3d.Normalize(transverseVelocity);
+            transverseVelocity *= (angularMomentum.Length() / position.Length());
 
-            x = Vector3d.Normalize(position);
+            radialVelocity = Vector3d.Normalize(position);
 
             // Radial speed sqrt(v² - vt²), with its sign taken from sin ν: outward after
             // periapsis, inward before, none at the apsides. A rounding below zero counts as none.
-            x *= (Math.Sqrt(Math.Max(0, rscale - vs.LengthSquared())) * Math.Sign(Math.Sin(trueAnomaly)));
-            velocity = vs + x;
+            radialVelocity *= (Math.Sqrt(Math.Max(0, speedSquared - transverseVelocity.LengthSquared())) * Math.Sign(Math.Sin(trueAnomaly)));
+            velocity = transverseVelocity + radialVelocity;
         }
 
         /// <summary>
@@ -402,8 +402,8 @@ namespace Orbiter_Navigator.Model
         /// </summary>
         public event changedHandler changed
         {
-            add { ah += value; }
-            remove { ah -= value; }
+            add { changedHandlers += value; }
+            remove { changedHandlers -= value; }
         }
 
         internal void updateFromOrbit(KeplerOrbit keplerOrbit)
@@ -417,8 +417,8 @@ namespace Orbiter_Navigator.Model
 
             // All six elements are copied before handlers run, so they see the complete new orbit.
             // The event fires even if nothing differs.
-            if (ah != null)
-                ah();
+            if (changedHandlers != null)
+                changedHandlers();
         }
     }
 }

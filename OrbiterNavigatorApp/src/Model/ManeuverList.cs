@@ -99,7 +99,7 @@ namespace Orbiter_Navigator.Model
 
         public delegate void ManeuverChanged(Maneuver maneuver);
 
-        private ManeuverChanged am = null;
+        private ManeuverChanged maneuverChangedHandlers = null;
         private bool notificationsEnabled = true;
 
         /// <summary>
@@ -112,12 +112,12 @@ namespace Orbiter_Navigator.Model
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                am += value;
+                maneuverChangedHandlers += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                am -= value;
+                maneuverChangedHandlers -= value;
             }
         }
 
@@ -125,7 +125,7 @@ namespace Orbiter_Navigator.Model
         {
             // Suppressed while notificationsEnabled is false, so a reorder in several steps raises
             // a single notification at the end.
-            if (am != null && notificationsEnabled) am(maneuver);
+            if (maneuverChangedHandlers != null && notificationsEnabled) maneuverChangedHandlers(maneuver);
         }
 
         /// <summary>
@@ -328,16 +328,16 @@ namespace Orbiter_Navigator.Model
             if (_first != null)
             {
                 Maneuver itr = _first;
-                Maneuver last = null;
+                Maneuver firstAhead = null;
                 while (itr != null)
                 {
                     // Ends as the first maneuver ending at or after the vessel epoch; fuel is
                     // recomputed from there and passed down the chain.
-                    if (last == null && itr.mjdSecondsEnd >= vessel.epoch) last = itr;
+                    if (firstAhead == null && itr.mjdSecondsEnd >= vessel.epoch) firstAhead = itr;
                     itr.vessel = vessel;
                     itr = itr.next;
                 }
-                if (last != null) last.updateFuelMass(vessel.fuelMass, vessel.epoch);
+                if (firstAhead != null) firstAhead.updateFuelMass(vessel.fuelMass, vessel.epoch);
             }
             // Notifies with the head even when the list is empty, so handlers must accept null.
             notifyManeuverChanged(_first);
@@ -353,19 +353,19 @@ namespace Orbiter_Navigator.Model
             // While links are half rewired the chain is inconsistent, so notifications stay off
             // until it is whole again.
             notificationsEnabled = false;
-            Maneuver pp = maneuver.previous;
-            Maneuver ppp = pp.previous;
-            Maneuver mn = maneuver.next;
+            Maneuver previous = maneuver.previous;
+            Maneuver beforePrevious = previous.previous;
+            Maneuver next = maneuver.next;
 
-            // old -> pp -> m -> mn -> new
-            if (mn != null) mn.previous = pp;
-            pp.next = mn;
-            maneuver.previous = ppp;
-            // With no maneuver before pp, the moved maneuver becomes the head.
-            if (ppp != null) ppp.next = maneuver;
+            // beforePrevious -> previous -> maneuver -> next
+            if (next != null) next.previous = previous;
+            previous.next = next;
+            maneuver.previous = beforePrevious;
+            // With no maneuver before previous, the moved maneuver becomes the head.
+            if (beforePrevious != null) beforePrevious.next = maneuver;
             else _first = maneuver;
-            maneuver.next = pp;
-            pp.previous = maneuver;
+            maneuver.next = previous;
+            previous.previous = maneuver;
 
             notificationsEnabled = true;
             notifyManeuverChanged(_first);

@@ -689,10 +689,10 @@ namespace Orbiter_Navigator.Model
             Vector3d gravAccel = (position - curSOIBody.getPositionAtTime(mjdSeconds));
             double speedDiffSqr =
                 (velocity - curSOIBody.getVelocityAtTime(mjdSeconds)).LengthSquared();
-            double aRadiusSqrt = gravAccel.LengthSquared();
+            double radiusSquared = gravAccel.LengthSquared();
             // The acceleration comes from Newton's law with G = 6.67259e-11, considering only the
             // SOI body. Its sign points toward the body.
-            gravAccel *= (-Constants.GravitationalConstant * curSOIBody.body.mass / Math.Pow(aRadiusSqrt, 1.5));
+            gravAccel *= (-Constants.GravitationalConstant * curSOIBody.body.mass / Math.Pow(radiusSquared, 1.5));
             Vector3d vesselAccel = gravAccel + getManeuverAcceleration(mjdSeconds, currentCalcPosition, currentCalcVelocity);
             double vesselAccelSqr = vesselAccel.LengthSquared();
             if (speedDiffSqr != 0 && vesselAccelSqr != 0)

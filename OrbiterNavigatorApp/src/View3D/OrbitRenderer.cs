@@ -42,10 +42,10 @@ namespace Orbiter_Navigator.View3D
 			// The handler keeps this renderer referenced for as long as the orbit is.
 			orbit.changed += new KeplerOrbit.changedHandler(orbit_changed);
 
-			Orbiter_Navigator.VectorMath.Vector3d foo, vx, vy, vz;
+			Orbiter_Navigator.VectorMath.Vector3d pe, ap, an, dn;
 			// Uses the same GetShape argument as orbit_changed; only the points are used and the
 			// other out values are dropped.
-			Orbiter_Navigator.VectorMath.Vector3d[] points = orbit.GetShape(3600, out foo, out vx, out vy, out vz);
+			Orbiter_Navigator.VectorMath.Vector3d[] points = orbit.GetShape(3600, out pe, out ap, out an, out dn);
 
 			vertices = new VertexPositionColor[points.Length];
 
@@ -71,10 +71,10 @@ namespace Orbiter_Navigator.View3D
 
 		private void orbit_changed()
 		{
-			Orbiter_Navigator.VectorMath.Vector3d foo, vx, vy, vz;
+			Orbiter_Navigator.VectorMath.Vector3d pe, ap, an, dn;
 			// The vertex array is reused, so GetShape must return at most as many points as it did
 			// in the constructor.
-			Orbiter_Navigator.VectorMath.Vector3d[] points = orbit.GetShape(3600, out foo, out vx, out vy, out vz);
+			Orbiter_Navigator.VectorMath.Vector3d[] points = orbit.GetShape(3600, out pe, out ap, out an, out dn);
 			for (int i = 0; i < points.Length; i++)
 				vertices[i] = new VertexPositionColor(points[i].ToVector3(), new Color(0, 0.2f, 0));
 

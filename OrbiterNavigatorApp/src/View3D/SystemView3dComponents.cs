@@ -50,7 +50,7 @@ namespace Orbiter_Navigator.View3D
             int numVertices = (16 + 1) * (numSegments + 1);
             vertBuf = new VertexBuffer(device, numVertices * VertexPositionNormalTexture.SizeInBytes, BufferUsage.WriteOnly);
             // 2112 bytes = 16 bands × 33 columns × 2 indices × 2 bytes. This must equal the size
-            // of the verts array filled below.
+            // of the indices array filled below.
             indexBuf = new IndexBuffer(device, 2112, BufferUsage.WriteOnly, IndexElementSize.SixteenBits);
             VertexPositionNormalTexture[] vertices = new VertexPositionNormalTexture[numVertices];
             float latitude = 0;
@@ -61,13 +61,13 @@ namespace Orbiter_Navigator.View3D
                 float longitude = 0;
                 while (segmentOffset <= numSegments)
                 {
-                    float cos_lat = (float)Math.Cos(longitude);
-                    float cos_2lat = (float)Math.Cos(latitude);
-                    float sin_lat = (float)Math.Sin(longitude);
-                    float sin_2lat = (float)Math.Sin(latitude);
+                    float cosLongitude = (float)Math.Cos(longitude);
+                    float cosLatitude = (float)Math.Cos(latitude);
+                    float sinLongitude = (float)Math.Sin(longitude);
+                    float sinLatitude = (float)Math.Sin(latitude);
                     // latitude is the polar angle from +Y, so latitude 0 is the +Y pole. On a unit
                     // sphere the normal equals the position.
-                    Vector3 vertex = new Vector3(sin_2lat * cos_lat, cos_2lat, sin_2lat * -sin_lat);
+                    Vector3 vertex = new Vector3(sinLatitude * cosLongitude, cosLatitude, sinLatitude * -sinLongitude);
                     vertices[indexOffset * (numSegments + 1) + segmentOffset] =
                         new VertexPositionNormalTexture(vertex, vertex, new Vector2(longitude / (2.0f * (float)Math.PI),
                             latitude / ((float)Math.PI)));
@@ -89,18 +89,18 @@ namespace Orbiter_Navigator.View3D
             int idx = 0;
             // One triangle strip per band, pairing the next ring with the current one. The highest
             // index, 560, fits in 16 bits.
-            short[] verts = new short[16 * (numSegments + 1) * 2];
+            short[] indices = new short[16 * (numSegments + 1) * 2];
             for (indexOffset = 0; indexOffset < 16; indexOffset++)
             {
                 for (int segmentOffset = 0; segmentOffset <= numSegments; segmentOffset++)
                 {
                     // Next ring first, then current; swapping the pair reverses the triangle
                     // winding.
-                    verts[idx++] = (short)((indexOffset + 1) * (numSegments + 1) + segmentOffset);
-                    verts[idx++] = (short)(indexOffset * (numSegments + 1) + segmentOffset);
+                    indices[idx++] = (short)((indexOffset + 1) * (numSegments + 1) + segmentOffset);
+                    indices[idx++] = (short)(indexOffset * (numSegments + 1) + segmentOffset);
                 }
             }
-            indexBuf.SetData<short>(verts);
+            indexBuf.SetData<short>(indices);
         }
 
         public SphereRenderer(SystemView3D control)
@@ -149,12 +149,12 @@ namespace Orbiter_Navigator.View3D
             // Minimum angular radius a body may show. Bodies smaller than this on screen are
             // enlarged. With fieldOfView 0.785, the minimum is 0.003927 rad, so at distance 1e9
             // renderSize ≈ 3.93e6.
-            float min_target_entity_alpha = control.camera.fieldOfView / 200.0f;
+            float minAngularRadius = control.camera.fieldOfView / 200.0f;
             float distance = (position - control.camera.position).Length();
 
-            if (min_target_entity_alpha > Math.Atan(size / distance)) // adjust size to ensure visibility
+            if (minAngularRadius > Math.Atan(size / distance)) // adjust size to ensure visibility
             {
-                _renderSize = (float)Math.Tan(min_target_entity_alpha) * distance;
+                _renderSize = (float)Math.Tan(minAngularRadius) * distance;
             }
             else
             {

@@ -345,8 +345,8 @@ namespace Orbiter_Navigator.View3D
                 // its screen size at any distance. For example, a field of view of 0.75 gives
                 // 0.005; at distance 2000 that is tan(0.005) * 2000, about 10 units.
                 float size = (float)(control.camera.fieldOfView / 150.0f);
-                float pixelDistToVessel = (this.position - control.camera.position).Length();
-                this.vesselShapeSize = (float)Math.Tan(size) * pixelDistToVessel;
+                float distanceToVessel = (this.position - control.camera.position).Length();
+                this.vesselShapeSize = (float)Math.Tan(size) * distanceToVessel;
 
                 effect.Projection = control.camera.projectionMatrix;
                 effect.View = control.camera.viewMatrix;
