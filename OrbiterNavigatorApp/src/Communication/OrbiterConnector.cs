@@ -138,8 +138,7 @@ namespace Orbiter_Navigator.Communication {
                 }
 
                 XmlSerializer deserializer = new XmlSerializer(typeof(VesselData));
-                VesselData vessel = (VesselData)deserializer.Deserialize(new MemoryStream(desBuf));
-                return vessel;
+                return (VesselData)deserializer.Deserialize(new MemoryStream(desBuf));
             } else {
                 return null;
             }
@@ -162,8 +161,7 @@ namespace Orbiter_Navigator.Communication {
                 try {
                     ASCIIEncoding enc = new ASCIIEncoding();
                     // ToArray holds only the written bytes, not the unused capacity of the buffer.
-                    string ss=enc.GetString(sbuf.ToArray());
-                    Trace.TraceInformation(ss);
+                    Trace.TraceInformation(enc.GetString(sbuf.ToArray()));
                     Trace.Flush();
 
                     // Id, payload and ETX are sent as three writes; the plug-in sees one message
@@ -205,8 +203,7 @@ namespace Orbiter_Navigator.Communication {
                 }
 
                 XmlSerializer deserializer = new XmlSerializer(typeof(List<ManeuverData>));
-                List<ManeuverData> maneuverData = (List<ManeuverData>)deserializer.Deserialize(new MemoryStream(desBuf));
-                return maneuverData;
+                return (List<ManeuverData>)deserializer.Deserialize(new MemoryStream(desBuf));
             } else {
                 return null;
             }
@@ -227,8 +224,7 @@ namespace Orbiter_Navigator.Communication {
 
                 try {
                     ASCIIEncoding enc = new ASCIIEncoding();
-                    string ss = enc.GetString(sbuf.ToArray());
-                    Trace.TraceInformation(ss);
+                    Trace.TraceInformation(enc.GetString(sbuf.ToArray()));
                     Trace.Flush();
 
                     sock.Send(enc.GetBytes(msgId_setTargetList.ToString("D2")));
@@ -259,8 +255,7 @@ namespace Orbiter_Navigator.Communication {
                 }
 
                 XmlSerializer deserializer = new XmlSerializer(typeof(List<string>));
-                List<string> TargetList = (List<string>)deserializer.Deserialize(new MemoryStream(desBuf));
-                return TargetList;
+                return (List<string>)deserializer.Deserialize(new MemoryStream(desBuf));
             } else {
                 return null;
             }

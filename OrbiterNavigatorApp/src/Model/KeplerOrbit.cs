@@ -128,13 +128,13 @@ namespace Orbiter_Navigator.Model
                     max_angle = Math.Acos(-1.0 / e); // angle at infinity
                     // Scaling by n/(n+1) keeps the end points off the asymptote, where r would be
                     // infinite. For e = 2 and 9 points, 2.094 rad becomes 1.885 rad.
-                    max_angle *= (double)numPoints / (double)(numPoints + 1);
+                    max_angle *= (double)numPoints / (numPoints + 1);
                 }
 
                 // The sweep runs from -max_angle to +max_angle inclusive. For an ellipse with 33
                 // points the step is π/16, and the first and last points coincide, closing the
                 // loop.
-                double increment = 2.0 * max_angle / (double)(numPoints - 1);
+                double increment = 2.0 * max_angle / (numPoints - 1);
 
                 // in the orbital plane
                 trueAnomaly = -max_angle;

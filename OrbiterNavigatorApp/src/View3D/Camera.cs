@@ -113,13 +113,13 @@ namespace Orbiter_Navigator.View3D
 			// otherwise 1e9 to 1e14, keeping the far/near ratio at 1e4 or 1e5 for depth precision.
 			if ((_lookAt - _position).Length() < 1e10f)
 			{
-				nearPlane = (float)1e7;
-				farPlane = (float)1e11;
+				nearPlane = 1e7f;
+				farPlane = 1e11f;
 			}
 			else
 			{
-				nearPlane = (float)1e9;
-				farPlane = (float)1e14;
+				nearPlane = 1e9f;
+				farPlane = 1e14f;
 			}
 			_projectionMatrix = Matrix.CreatePerspectiveFieldOfView(_fieldOfView, _aspectRatio, nearPlane, farPlane);
 			_viewMatrix = Matrix.CreateLookAt(_position, _lookAt, Vector3.Up);
@@ -179,8 +179,7 @@ namespace Orbiter_Navigator.View3D
 				* Matrix.CreateRotationY(rightAngle)
 				* Matrix.CreateFromAxisAngle(Vector3.Normalize(Vector3.Cross(Vector3.Up, forwardVector)), upAngle)
 				* Matrix.CreateTranslation(_lookAt);
-			Vector3 Pos = Vector3.Transform(position, totalRot);
-			position = Pos;
+			position = Vector3.Transform(position, totalRot);
 		}
 
 		public void rotate(float rightAngle, float upAngle)

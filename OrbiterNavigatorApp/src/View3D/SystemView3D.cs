@@ -63,7 +63,7 @@ namespace Orbiter_Navigator.View3D
             _camera.lookAt = new Vector3(0, 0, 0);
             _camera.fieldOfView = MathHelper.ToRadians(30f);
             // Aspect ratio comes from the control size and is refreshed in OnClientSizeChanged.
-            _camera.aspectRatio = (float)Size.Width / (float)Size.Height;
+            _camera.aspectRatio = (float)Size.Width / Size.Height;
         }
 
         /// <summary>
@@ -209,7 +209,7 @@ namespace Orbiter_Navigator.View3D
         {
             base.OnClientSizeChanged(e);
             // Falls back to the control size like Initialize.
-            camera.aspectRatio = (float)Size.Width / (float)Size.Height;
+            camera.aspectRatio = (float)Size.Width / Size.Height;
         }
 
         protected override void Draw()

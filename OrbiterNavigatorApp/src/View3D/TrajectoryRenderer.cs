@@ -90,7 +90,7 @@ namespace Orbiter_Navigator.View3D
             // repaint; it subscribes the delegate above to the reference body.
             trajectory_changed(Model.Trajectory.ChangedData.TRAJECTORY_PATH);
             vertDeclVessel = new VertexDeclaration(control.GraphicsDevice, VertexPositionColor.VertexElements);
-            effect = new BasicEffect(control.GraphicsDevice, (EffectPool)null);
+            effect = new BasicEffect(control.GraphicsDevice, null);
             this.effect.VertexColorEnabled = true;
             CreateVesselRepresentation(control.GraphicsDevice);
             this.trajectoryReferenceBody = trajectory.referenceBody;
@@ -344,7 +344,7 @@ namespace Orbiter_Navigator.View3D
                 // The marker is sized to cover a fixed fraction of the field of view, so it keeps
                 // its screen size at any distance. For example, a field of view of 0.75 gives
                 // 0.005; at distance 2000 that is tan(0.005) * 2000, about 10 units.
-                float size = (float)(control.camera.fieldOfView / 150.0f);
+                float size = control.camera.fieldOfView / 150.0f;
                 float distanceToVessel = (this.position - control.camera.position).Length();
                 this.vesselShapeSize = (float)Math.Tan(size) * distanceToVessel;
 
