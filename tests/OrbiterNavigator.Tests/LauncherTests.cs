@@ -30,7 +30,7 @@ namespace OrbiterNavigator.Tests
         }
 
         [Fact]
-        public void j14_launcherOpensTheMainWindowInsideTheSimulator()
+        public void launcherOpensTheMainWindowInsideTheSimulator()
         {
             TestSimulator.useThreadPoolContext();
             Assembly plugin = Assembly.LoadFrom(pluginPath(simulatorFolder));

@@ -70,7 +70,7 @@ namespace OrbiterNavigator.Tests
         }
 
         [Fact]
-        public void j1_startShowsTheViewAndControlsThatWaitForAConnection()
+        public void startShowsTheViewAndControlsThatWaitForAConnection()
         {
             TestSimulator.useThreadPoolContext();
             MainForm form = showForm();
@@ -89,7 +89,7 @@ namespace OrbiterNavigator.Tests
         }
 
         [Fact]
-        public void j2_connectLoadsTheSystemAndPropagatesTheTrajectoryToADayAfterTheEpoch()
+        public void connectLoadsTheSystemAndPropagatesTheTrajectoryToADayAfterTheEpoch()
         {
             withConnectedForm(delegate(MainForm form, TestSimulator simulator)
             {
@@ -104,7 +104,7 @@ namespace OrbiterNavigator.Tests
         }
 
         [Fact]
-        public void j2_refusedConnectionShowsAMessageAndKeepsTheWindowUsable()
+        public void refusedConnectionShowsAMessageAndKeepsTheWindowUsable()
         {
             int port;
             using (TestSimulator simulator = new TestSimulator())
@@ -123,7 +123,7 @@ namespace OrbiterNavigator.Tests
         }
 
         [Fact]
-        public void j3_updateFetchesTheChangedVessel()
+        public void updateFetchesTheChangedVessel()
         {
             withConnectedForm(delegate(MainForm form, TestSimulator simulator)
             {
@@ -140,7 +140,7 @@ namespace OrbiterNavigator.Tests
         }
 
         [Fact]
-        public void j3_updateAfterTheSimulatorDroppedTheConnectionSaysSoAndKeepsTheVessel()
+        public void updateAfterTheSimulatorDroppedTheConnectionSaysSoAndKeepsTheVessel()
         {
             withConnectedForm(delegate(MainForm form, TestSimulator simulator)
             {
@@ -155,7 +155,7 @@ namespace OrbiterNavigator.Tests
         }
 
         [Fact]
-        public void j4_endTimePropagatesTheTrajectoryToIt()
+        public void endTimePropagatesTheTrajectoryToIt()
         {
             withConnectedForm(delegate(MainForm form, TestSimulator simulator)
             {
@@ -167,7 +167,7 @@ namespace OrbiterNavigator.Tests
         }
 
         [Fact]
-        public void j5_viewTimeMovesTheBodiesAndTheVessel()
+        public void viewTimeMovesTheBodiesAndTheVessel()
         {
             withConnectedForm(delegate(MainForm form, TestSimulator simulator)
             {
@@ -186,7 +186,7 @@ namespace OrbiterNavigator.Tests
         }
 
         [Fact]
-        public void j6_addedBurnTakesItsEditsAndTheTrajectoryFollows()
+        public void addedBurnTakesItsEditsAndTheTrajectoryFollows()
         {
             withConnectedForm(delegate(MainForm form, TestSimulator simulator)
             {
@@ -206,7 +206,7 @@ namespace OrbiterNavigator.Tests
         }
 
         [Fact]
-        public void j7_deleteAndMoveUpChangeTheBurnList()
+        public void deleteAndMoveUpChangeTheBurnList()
         {
             withConnectedForm(delegate(MainForm form, TestSimulator simulator)
             {
@@ -224,7 +224,7 @@ namespace OrbiterNavigator.Tests
         }
 
         [Fact]
-        public void j8_targetsGetClosestApproachesAndCanBeFocused()
+        public void targetsGetClosestApproachesAndCanBeFocused()
         {
             withConnectedForm(delegate(MainForm form, TestSimulator simulator)
             {
@@ -245,7 +245,7 @@ namespace OrbiterNavigator.Tests
         }
 
         [Fact]
-        public void j9_referenceBodyChangesTheTrajectoryFrame()
+        public void referenceBodyChangesTheTrajectoryFrame()
         {
             withConnectedForm(delegate(MainForm form, TestSimulator simulator)
             {
@@ -257,7 +257,7 @@ namespace OrbiterNavigator.Tests
         }
 
         [Fact]
-        public void j10_savedBurnsLoadBackAndABodyTheSystemLacksIsRefused()
+        public void savedBurnsLoadBackAndABodyTheSystemLacksIsRefused()
         {
             withConnectedForm(delegate(MainForm form, TestSimulator simulator)
             {
@@ -278,7 +278,7 @@ namespace OrbiterNavigator.Tests
         }
 
         [Fact]
-        public void j11_sendHandsTheBurnsAndTargetsToTheSimulator()
+        public void sendHandsTheBurnsAndTargetsToTheSimulator()
         {
             withConnectedForm(delegate(MainForm form, TestSimulator simulator)
             {
@@ -298,7 +298,7 @@ namespace OrbiterNavigator.Tests
         }
 
         [Fact]
-        public void j12_clickOnABodyFocusesItAndDoubleClickResetsTheCamera()
+        public void clickOnABodyFocusesItAndDoubleClickResetsTheCamera()
         {
             withConnectedForm(delegate(MainForm form, TestSimulator simulator)
             {
@@ -318,7 +318,7 @@ namespace OrbiterNavigator.Tests
         }
 
         [Fact]
-        public void j13_closingStopsTheCalculationAndDropsTheConnection()
+        public void closingStopsTheCalculationAndDropsTheConnection()
         {
             withConnectedForm(delegate(MainForm form, TestSimulator simulator)
             {
